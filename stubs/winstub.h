@@ -1,0 +1,64 @@
+/* Stand-in for the Windows system DLLs on Linux (kernel32, ntdll, user32, shell32, ole32, winmm, ...):
+ * shared declarations of the one native library that stubs/mono.config maps every DLL name to.
+ * One handle table for files, sections, events, mutexes, processes and threads. */
+#ifndef WINSTUB_H
+#define WINSTUB_H
+#include <stdint.h>
+#include <pthread.h>
+#include <sys/types.h>
+
+typedef uint16_t WCHAR;
+typedef int32_t BOOL;
+typedef uint32_t DWORD;
+typedef int32_t NTSTATUS;
+typedef void *HANDLE;
+
+#define INVALID_HANDLE ((HANDLE)(intptr_t)-1)
+/* 32-bit C# arguments for pointer-sized parameters arrive with unspecified upper bits (aarch64) */
+#define LOW32(p) ((uint32_t)(uintptr_t)(p))
+#define IS_NULLP(p) (LOW32(p) == 0)
+#define IS_INVALID(h) (LOW32(h) == 0xFFFFFFFFu)
+
+enum ws_type { WS_FREE = 0, WS_FILE, WS_DIR, WS_SECTION, WS_EVENT, WS_MUTEX, WS_PROCESS, WS_THREAD, WS_OTHER };
+
+typedef struct ws_obj {
+    int type;
+    int fd;                 /* file, directory or section (shared memory) descriptor */
+    char *path;             /* POSIX path of a file or directory; name of a section */
+    int64_t size;           /* section size */
+    int delete_on_close;
+    void *extra;            /* per-type state (directory listing, ...) */
+    intptr_t mono_handle;   /* handle that Mono's FileStream accepts, when one was made */
+    /* waitable state: events, mutexes, processes, threads */
+    int signaled, manual_reset;
+    pid_t pid;
+    DWORD exit_code;
+    void (*on_close)(struct ws_obj *);
+} ws_obj;
+
+/* handle table (handles.c) */
+HANDLE ws_new(int type, ws_obj **out);
+ws_obj *ws_get(HANDLE h);              /* NULL if not a valid handle */
+int ws_close(HANDLE h);                /* 1 closed, 0 unknown handle */
+void ws_signal(ws_obj *o, int on);     /* set or reset the signaled state, wake waiters */
+DWORD ws_wait(HANDLE h, int64_t ms);   /* 0 = WAIT_OBJECT_0, 0x102 = WAIT_TIMEOUT, 0xFFFFFFFF failed; ms < 0: infinite */
+
+/* strings and paths (handles.c) */
+char *ws_utf8(const WCHAR *w);                 /* malloc'ed UTF-8 of a NUL-terminated UTF-16 string */
+char *ws_utf8n(const WCHAR *w, size_t n);      /* same, n code units */
+WCHAR *ws_wide(const char *s);                 /* malloc'ed UTF-16 */
+size_t ws_wlen(const WCHAR *w);
+char *ws_path(const WCHAR *w);                 /* DOS, NT (\??\C:\, \??\/...) or POSIX path -> POSIX path, malloc'ed */
+char *ws_path8(const char *s);                 /* same for UTF-8 input */
+char *ws_dospath(const char *posix);           /* POSIX -> backslash form as Mono's MONO_IOMAP reads it, malloc'ed */
+
+/* last error: errno (SetLastError=true imports) and a thread-local value (GetLastError imports) */
+void ws_set_error(DWORD e);
+DWORD ws_errno_to_win32(int e);
+NTSTATUS ws_errno_to_status(int e);
+
+/* Mono embedding helpers (handles.c): invoke a static managed method by name */
+int ws_mono_post_message(void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam);
+
+/* WAV capture of what the stand-in audio devices played (WINSTUB_AUDIO_OUT) */
+#endif
