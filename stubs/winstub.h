@@ -60,5 +60,15 @@ NTSTATUS ws_errno_to_status(int e);
 /* Mono embedding helpers (handles.c): invoke a static managed method by name */
 int ws_mono_post_message(void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam);
 
-/* WAV capture of what the stand-in audio devices played (WINSTUB_AUDIO_OUT) */
+/* Stand-in audio device output (audioout.c), shared by winmm, DirectSound and WASAPI stand-ins:
+ * consumes PCM at the real rate of its format and, when WINSTUB_AUDIO_OUT names a file, writes every
+ * frame played there as a WAV file. */
+typedef struct ws_audio ws_audio;
+ws_audio *ws_audio_open(uint32_t rate, uint32_t bits, uint32_t channels);
+void ws_audio_write(ws_audio *a, const void *pcm, size_t bytes);   /* blocks for the real duration */
+void ws_audio_close(ws_audio *a);
+
+/* COM objects created by ole32's CoCreateInstance (weak: defined by dsound.c, mmdevice.c) */
+int32_t ws_dsound_create(const uint8_t *clsid, const uint8_t *iid, void **out) __attribute__((weak));
+int32_t ws_mmdevice_create(const uint8_t *clsid, const uint8_t *iid, void **out) __attribute__((weak));
 #endif
