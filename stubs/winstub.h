@@ -34,6 +34,7 @@ typedef struct ws_obj {
     pid_t pid;
     DWORD exit_code;
     void (*on_close)(struct ws_obj *);
+    int refs;               /* table entry + waiters; the object is freed when it drops to 0 */
 } ws_obj;
 
 /* handle table (handles.c) */
@@ -42,6 +43,10 @@ ws_obj *ws_get(HANDLE h);              /* NULL if not a valid handle */
 int ws_close(HANDLE h);                /* 1 closed, 0 unknown handle */
 void ws_signal(ws_obj *o, int on);     /* set or reset the signaled state, wake waiters */
 DWORD ws_wait(HANDLE h, int64_t ms);   /* 0 = WAIT_OBJECT_0, 0x102 = WAIT_TIMEOUT, 0xFFFFFFFF failed; ms < 0: infinite */
+void ws_ref(ws_obj *o);                /* keep an object alive after its handle is closed */
+void ws_unref(ws_obj *o);
+HANDLE ws_rekey(HANDLE h, HANDLE key); /* give an entry another handle value (one Mono knows) */
+HANDLE ws_new_fd(int type, int fd, const char *path); /* file or directory entry for an open descriptor */
 
 /* strings and paths (handles.c) */
 char *ws_utf8(const WCHAR *w);                 /* malloc'ed UTF-8 of a NUL-terminated UTF-16 string */
@@ -51,14 +56,30 @@ size_t ws_wlen(const WCHAR *w);
 char *ws_path(const WCHAR *w);                 /* DOS, NT (\??\C:\, \??\/...) or POSIX path -> POSIX path, malloc'ed */
 char *ws_path8(const char *s);                 /* same for UTF-8 input */
 char *ws_dospath(const char *posix);           /* POSIX -> backslash form as Mono's MONO_IOMAP reads it, malloc'ed */
+WCHAR *ws_wdup(const WCHAR *w);                /* malloc'ed copy */
+size_t ws_wput(WCHAR *dst, size_t cap, const char *s); /* copy UTF-8 into a UTF-16 buffer of cap chars, NUL included;
+                                                  returns the length written, or the size needed (+1) if cap is short */
+char **ws_split_cmdline(const char *cmd, int *argc); /* Windows (msvcrt) command-line splitting, NULL-terminated */
+char *ws_main_assembly(void);                  /* POSIX path of the main assembly of this process */
+const WCHAR *ws_cmdline(void);                 /* this process's Windows command line */
+
+/* files and processes (kernel32.c) */
+struct stat;
+DWORD ws_attributes(const char *path, const struct stat *st);   /* FILE_ATTRIBUTE_* of a file */
+int ws_spawn(const char *app, const char *cmd, const void *env, int env_wide, const char *cwd,
+             HANDLE *process, HANDLE *thread, pid_t *pid);    /* start a program the Windows way; 1/0 + last error */
 
 /* last error: errno (SetLastError=true imports) and a thread-local value (GetLastError imports) */
 void ws_set_error(DWORD e);
+DWORD ws_get_error(void);
 DWORD ws_errno_to_win32(int e);
 NTSTATUS ws_errno_to_status(int e);
 
 /* Mono embedding helpers (handles.c): invoke a static managed method by name */
 int ws_mono_post_message(void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam);
+intptr_t ws_mono_send_message(void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam);
+intptr_t ws_mono_open(const char *path, int write); /* a handle Mono's FileStream accepts (MonoIO.Open), -1 if none */
+void ws_mono_close(intptr_t h);
 
 /* Stand-in audio device output (audioout.c), shared by winmm, DirectSound and WASAPI stand-ins:
  * consumes PCM at the real rate of its format and, when WINSTUB_AUDIO_OUT names a file, writes every
