@@ -456,6 +456,7 @@ __attribute__((constructor)) static void ws_take_cmdline(void)
 
 typedef struct {
     void *(*root_domain)(void);
+    void *(*domain_get)(void);
     void *(*thread_attach)(void *);
     void *(*image_loaded)(const char *);
     void *(*class_from_name)(void *, const char *, const char *);
@@ -474,6 +475,7 @@ static mono_api *mono(void)
     if (!done) {
         m.root_domain = mono_sym("mono_get_root_domain");
         m.thread_attach = mono_sym("mono_thread_attach");
+        m.domain_get = mono_sym("mono_domain_get");
         m.image_loaded = mono_sym("mono_image_loaded");
         m.class_from_name = mono_sym("mono_class_from_name");
         m.method_from_name = mono_sym("mono_class_get_method_from_name");
@@ -487,13 +489,22 @@ static mono_api *mono(void)
     return m.root_domain && m.invoke && m.image_loaded && m.desc_new ? &m : NULL;
 }
 
+/* attach the calling thread to the caller's domain (a test host runs the code in its own AppDomain) */
+static void *attach(mono_api *m)
+{
+    void *dom = m->domain_get ? m->domain_get() : NULL;
+    if (!dom) dom = m->root_domain();
+    m->thread_attach(dom);
+    return dom;
+}
+
 /* System.Windows.Forms.XplatUI.PostMessage/SendMessage(IntPtr, Msg, IntPtr, IntPtr): Mono's window queue */
 static void *xplatui(const char *name, void *hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam, int *ok)
 {
     mono_api *m = mono();
     *ok = 0;
     if (!m) return NULL;
-    m->thread_attach(m->root_domain());
+    attach(m);
     void *img = m->image_loaded("System.Windows.Forms");
     void *k = img ? m->class_from_name(img, "System.Windows.Forms", "XplatUI") : NULL;
     void *method = k ? m->method_from_name(k, name, 4) : NULL;
@@ -523,7 +534,7 @@ static void *monoio(const char *desc)
 {
     mono_api *m = mono();
     if (!m) return NULL;
-    m->thread_attach(m->root_domain());
+    attach(m);
     void *img = m->image_loaded("mscorlib");
     void *k = img ? m->class_from_name(img, "System.IO", "MonoIO") : NULL;
     void *d = k ? m->desc_new(desc, 1) : NULL;
@@ -538,7 +549,7 @@ intptr_t ws_mono_open(const char *path, int write)
                                  "System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)");
     if (!method) return -1;
     int32_t mode = 3 /* Open */, access = write ? 3 : 1, share = 7 /* ReadWrite|Delete */, options = 0, err = 0;
-    void *s = m->string_new(m->root_domain(), path), *exc = NULL;
+    void *s = m->string_new(attach(m), path), *exc = NULL;
     void *args[6] = { s, &mode, &access, &share, &options, &err };
     void *r = m->invoke(method, NULL, args, &exc);
     intptr_t h = !exc && r ? *(intptr_t *)m->unbox(r) : -1;

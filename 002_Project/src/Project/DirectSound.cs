@@ -134,7 +134,7 @@ namespace Project {
     #endregion
 
     #region DirectSound interfaces
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
       Guid("279AFA85-4981-11CE-A521-0020AF0BE560")]
     internal interface IDirectSoundBuffer {
       int GetCaps(ref DSBCAPS lpDSBufferCaps);
@@ -183,7 +183,7 @@ namespace Project {
       int Restore();
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
       Guid("B0210783-89CD-11D0-AF08-00A0C925CD16")]
     internal interface IDirectSoundNotify {
       int SetNotificationPositions(
@@ -192,7 +192,7 @@ namespace Project {
         DSBPOSITIONNOTIFY[] pcPositionNotifies);
     }
 
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), 
       Guid("279AFA83-4981-11CE-A521-0020AF0BE560")]
     internal interface IDirectSound {
       /// <summary>
@@ -329,12 +329,15 @@ namespace Project {
     } // ClearLastError
 
     /// <summary>
-    /// A call while a thread is running starts no new playback. If that thread is paused, it is
+    /// A thread that was asked to stop is waited for first. A call while a thread is running starts
+    /// no new playback. If that thread is paused, it is
     /// resumed through PcmPause. The call returns 1 either way. Otherwise it loads the file,
     /// validates the format, and starts a highest-priority player thread. It returns 0 with the
     /// last error set if loading or validation fails.
     /// </summary>
     public static int PcmPlay(string audioFile) {
+      if (uDSThreadQueryUser == DSThreadQuery.Stop)
+        PcmEnd();
       if (uDSThreadStatus == DSThreadState.Running) {
         if (uDSThreadQueryUser == DSThreadQuery.Pause)
           PcmPause();
