@@ -1,8 +1,8 @@
 using System;
 
-namespace IxraRia
+namespace Project
 {
-    static class Wasapi
+    static partial class Wasapi
     {
         public static UInt32 GetOptimalDevicePeriodA08(UInt32 SamplingFrequency)
         {
