@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security;
 
-namespace IxraRia {
+namespace Project {
     internal class ProcessEx {
         /// <summary>
         /// Field order and types mirror SHELLEXECUTEINFOW. Unicode marshaling matches the wide

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Security;
 
-namespace IxraRia
+namespace Project
 {
 	/// <summary>
 	/// Description résumée de formConfig.
@@ -298,7 +298,7 @@ namespace IxraRia
 			//___________________
 			FullPathName = Application.ExecutablePath;
 			FullPathName = System.IO.Path.GetDirectoryName(FullPathName);
-			// Load looks next to the application executable, while the click handler asks Win32api
+			// Load looks next to the application executable, while the click handler asks Win32
 			// for the path; both must point to the same folder for the enabled state to match.
 			FullPathName = FullPathName + @"\" + "optimize.exe";
 			//___________________
@@ -324,7 +324,7 @@ namespace IxraRia
 			AudioEngine engine = (AudioEngine)comboxAudioEngine.SelectedItem;
 			// SelectedItem is null when the engine list is empty or nothing is selected, and this
 			// line would then throw.
-			UserConfig.PlayMethod = engine.EngineID;
+			UserConfig.PlayMethod = (UserConfig.AUDIO_METHOD)engine.EngineID;
 			int Index;
 			//
 			Index = this.comboxMaxBitDepth.SelectedIndex;
@@ -415,7 +415,7 @@ namespace IxraRia
 			string ExecutablePath;
 			string FullPathName;
 			//
-			ExecutablePath = Win32api.Win32.ExecutablePath();
+			ExecutablePath = Win32.ExecutablePath();
 			//
 			FullPathName = ExecutablePath + @"\" + "optimize.exe";
 			//__________________
@@ -423,14 +423,14 @@ namespace IxraRia
 			//
 			//	FileExist
 			//
-			bRetVal = Win32api.Win32.Exists(FullPathName);
+			bRetVal = Win32.Exists(FullPathName);
 			if (!bRetVal)
 				return;
 
 			UInt32 Retrogress;
 			// A nonzero result means the current process cannot write where the installer works,
 			// so the installer is started with "runas" to get elevation.
-			Retrogress = Harmonizer.WriteAccessAllowed();
+			Retrogress = IxraRia.Optimize.WriteAccessAllowed();
 			//	=0		Delete write access authorized
 			//	!=0		Delete write access NO AUTHORIZED
 
@@ -768,7 +768,7 @@ namespace IxraRia
 			// imageSkinPreview
 			// 
 			this.imageSkinPreview.BackColor = System.Drawing.SystemColors.Window;
-			this.imageSkinPreview.Image = global::IxraRia.Properties.Resources.SkinSable;
+			this.imageSkinPreview.Image = global::Project.Properties.Resources.SkinSable;
 			this.imageSkinPreview.Location = new System.Drawing.Point(425, 267);
 			this.imageSkinPreview.Name = "imageSkinPreview";
 			this.imageSkinPreview.Size = new System.Drawing.Size(109, 75);

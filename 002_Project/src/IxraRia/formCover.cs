@@ -2,9 +2,9 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using IxraRia.Properties;
+using Project.Properties;
 
-namespace IxraRia {
+namespace Project {
     public class formCover : Form {
         /// <summary>
         /// A uTop of -1 means no cover window has closed yet, so Load keeps the designer placement.

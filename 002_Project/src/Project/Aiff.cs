@@ -204,6 +204,7 @@ namespace Project
 
 			                SamplingFrequency = SampleValue;
 			                BitDepth = SampleSize;
+			                uBitDepth = SampleSize;
 
 						    if (ChunkSize > 18) SetFilePointerEx(hfile , ChunkSize - 18, 0, FILE_CURRENT);
 						    break;
@@ -288,13 +289,13 @@ namespace Project
 				switch (bR)
 				{
 					case 16://big endian
-							DecodeBloc16(bufferTemp, blocLen, ref CurrentBuffer);
+							DecodeBloc16A02(bufferTemp, blocLen, ref CurrentBuffer);
 							break;
 					case 17://little endian
 							DecodeBlocLE(bufferTemp, blocLen, ref CurrentBuffer);
 							break;
 					case 24://big endian
-							DecodeBloc24(bufferTemp, blocLen, ref CurrentBuffer);
+							DecodeBloc24A02(bufferTemp, blocLen, ref CurrentBuffer);
 							break;
 					case 25://little endian
 							break;
@@ -332,13 +333,13 @@ namespace Project
 			switch (bR)
 			{
 				case 16://big endian
-						DecodeBloc16(bufferTemp, blocLen, ref CurrentBuffer);
+						DecodeBloc16A02(bufferTemp, blocLen, ref CurrentBuffer);
 						break;
 				case 17://little endian
 						 DecodeBlocLE(bufferTemp, blocLen, ref CurrentBuffer);
 						 break;
 				case 24://big endian
-						DecodeBloc24(bufferTemp, blocLen, ref CurrentBuffer);
+						DecodeBloc24A02(bufferTemp, blocLen, ref CurrentBuffer);
 						break;
 				case 25://little endian
 						DecodeBlocLE(bufferTemp, blocLen, ref CurrentBuffer);

@@ -272,6 +272,8 @@ namespace Project
             }
 
             uFlacName = fileName;
+            // Set before the start, so the wait below can't see the previous load's state.
+            uThreadState = WasapiThreadState.Running;
             
             Thread tFLAC = new Thread(DecodeFlac)
             {
@@ -682,6 +684,78 @@ namespace Project
 
             SetLastError(ERROR_BAD_FORMAT, "Decode only 16-bit or 24-bit Flac file.", false);
             return 0;
+        }
+
+        private static int decodeFrames16(long numSamples, int numChannels, int minBlockSize)
+        {
+            return decodeFrames(numSamples, numChannels, 16);
+        }
+
+        private static int decodeFrames24(long numSamples, int numChannels, int minBlockSize)
+        {
+            return decodeFrames(numSamples, numChannels, 24);
+        }
+
+        /// <summary>
+        /// Decodes every frame into a PcmBuffer of numSamples frames, interleaved little-endian
+        /// PCM of bitDepth bits. Returns 1 if OK, 0 on error.
+        /// </summary>
+        private static unsafe int decodeFrames(long numSamples, int numChannels, int bitDepth)
+        {
+            int bytesPerSample = bitDepth / 8;
+            IntPtr pcm = PcmBuffer.CreatePcmBuffer(numSamples * numChannels * bytesPerSample);
+            if (pcm == IntPtr.Zero)
+            {
+                SetLastError(14, "Unable to allocate memory for Flac decoding.", true);
+                return 0;
+            }
+
+            // A frame holds at most 65535 samples per channel, whatever the minimum block size.
+            long[][] samples = new long[numChannels][];
+            for (int c = 0; c < numChannels; c++)
+            {
+                samples[c] = new long[65536];
+            }
+
+            byte* dest = (byte*)pcm.ToPointer();
+            long decoded = 0;
+            long blockSize = 0;
+            uint aTimer = GetTickCount() + 680;
+            while (decoded < numSamples)
+            {
+                if (decodeFrame(numChannels, bitDepth, ref samples, ref blockSize) == 0)
+                {
+                    if (uLastError == 0)
+                    {
+                        SetLastError(ERROR_BAD_FORMAT, "Flac stream ends before its last sample.", false);
+                    }
+                    return 0;
+                }
+                if (blockSize > numSamples - decoded)
+                {
+                    blockSize = numSamples - decoded;
+                }
+                for (long i = 0; i < blockSize; i++)
+                {
+                    for (int c = 0; c < numChannels; c++)
+                    {
+                        long val = samples[c][i];
+                        *dest++ = (byte)val;
+                        *dest++ = (byte)(val >> 8);
+                        if (bytesPerSample == 3)
+                        {
+                            *dest++ = (byte)(val >> 16);
+                        }
+                    }
+                }
+                decoded += blockSize;
+                if (GetTickCount() > aTimer)
+                {
+                    UserConfig.SetProgressValue(decoded, numSamples);
+                    aTimer = GetTickCount() + 680;
+                }
+            }
+            return 1;
         }
 
         private static int decodeFrame(int numChannels, int bitDepth, ref long[][] samples, ref long blockSize)

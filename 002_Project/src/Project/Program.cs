@@ -66,7 +66,7 @@ namespace Project
             Mp3.InitPrivateVar();
 
             //--------Initialize harmonizer--------//
-            if (Harmonizer.LoadHarmonizer() == 0)
+            if (IxraRia.Optimize.LoadHarmonizer() != 0)
             {
                 return 0;
             }
@@ -104,7 +104,7 @@ namespace Project
         private static void CloseApplication()
         {
             PcmBuffer.Close();
-            Harmonizer.FreeHarmonizer();
+            IxraRia.Optimize.Close();
         }
 
         private static bool IsAdmin()

@@ -357,6 +357,33 @@ namespace Project
         #endregion
 
         #region Registery
+        public static UInt32 GetAudioEngine(UInt32 EngineID, out bool Available, out bool Selected)
+        {
+            Available = true; Selected = false;
+            UInt32 ver;
+            // Only the engines of AUDIO_METHOD exist in this player; any other id ends the list.
+            switch (EngineID)
+            {
+                case (UInt32)AUDIO_METHOD.PLAYER_WASAPI: //(0) WASAPI (Windows Vista+)
+                    if (uPlayMethod == AUDIO_METHOD.PLAYER_WASAPI) { Selected = true; }
+                    NT.Api.WinNT.NtGetVersion(out ver);
+                    // 0x0600 is the first version with WASAPI. On anything older the engine is
+                    // reported as unavailable.
+                    if (ver < 0x0600) { Available = false; }
+                    break;
+                case (UInt32)AUDIO_METHOD.PLAYER_MME: //(1) MME
+                    if (uPlayMethod == AUDIO_METHOD.PLAYER_MME) { Selected = true; }
+                    break;
+                case (UInt32)AUDIO_METHOD.PLAYER_DS: //(2) DirectSound
+                    if(uPlayMethod == AUDIO_METHOD.PLAYER_DS) { Selected = true; }
+                    break;
+                default:
+                    // For an unknown id, Available is left true and Selected false.
+                    return 0xC000000D; //STATUS_INVALID_PARAMETER
+            }
+            return 0; //STATUS_SUCCESS
+        }
+
         //--------Write the user settings to the registry--------//
         public static int WriteRegistry()
         {
