@@ -15,14 +15,6 @@ namespace Project
         [DllImport("kernel32.dll", SetLastError=true)]
         private static extern int ReadFile(
             IntPtr hFile, //HANDLE
-            System.Text.StringBuilder lpBuffer, //PVOID
-            uint nNumberOfBytesToRead, //DWORD
-            out uint lpNumberOfBytesRead, //LPDWORD
-            int lpOverlapped); //LPOVERLAPPED * lpOverlapped
-
-        [DllImport("kernel32.dll", SetLastError=true)]
-        private static extern int ReadFile(
-            IntPtr hFile, //HANDLE
             ref uint lpBuffer, //PVOID
             uint nNumberOfBytesToRead, //DWORD
             out uint lpNumberOfBytesRead, //LPDWORD
@@ -115,9 +107,6 @@ namespace Project
             uBitDepth = 0;
             uBitRate = 0;
             uEncoding = string.Empty;
-            // uIs86 is set only on 32-bit processes and is never cleared. It decides how large
-            // ReadString makes its buffer.
-            if (IntPtr.Size == 4) { uIs86 = true; }
         }
 
         private static string uLastAudioFile = string.Empty;
@@ -162,6 +151,7 @@ namespace Project
                     break;
                 case "aif":
                 case "aiff":
+                case "aifc":
                     Aiff.GetMetaData(audioFile);
                     uSamplingFrequency = Aiff.SamplingFrequency;
                     uBitDepth = Aiff.BitDepth;
@@ -192,9 +182,6 @@ namespace Project
             return 1;
         }
 
-        private static StringBuilder uStringBuilder = new StringBuilder(0,32);
-        private static bool uIs86 = false;
-
         /// <summary>
         /// Clamps a length read from the file to the bytes left after the current position, so a
         /// corrupt size cannot cause a read past the end or a huge allocation. The position is
@@ -215,23 +202,19 @@ namespace Project
         private static int ReadString(IntPtr hfile, uint Length, ref string stringValue)
         {
             Length = LimitToFileRemainder(hfile, Length);
-            // The limit keeps 2 + Length × 2 within int range for the buffer size used on 32-bit
-            // processes.
-            if (Length > (int.MaxValue - 2) / 2) { stringValue = string.Empty; return 0; }
-            uint lisize = Length;
-            if (uIs86) { lisize = 2 + (Length * 2); }
+            if (Length > int.MaxValue) { stringValue = string.Empty; return 0; }
 
-            if (lisize > uStringBuilder.MaxCapacity) { uStringBuilder = new StringBuilder((int)lisize, (int)lisize); }
-            uStringBuilder.Length = (int)lisize;
+            // The bytes go into a byte buffer, as in ReadStringX, and are decoded in the ANSI code
+            // page; binary file data does not belong in a StringBuilder buffer.
+            if (Length > uStringBuffer.Length) { uStringBuffer = new byte[Length]; }
             uint bytesRead = 0;
-            ReadFile(hfile, uStringBuilder, Length, out bytesRead, 0);
+            ReadFile(hfile, uStringBuffer, Length, out bytesRead, System.IntPtr.Zero);
 
             if (bytesRead == 0) { stringValue = string.Empty; return 0; }
 
-            // The builder is trimmed back to the number of bytes requested, not bytesRead. A short
-            // read therefore keeps the leftover characters from the buffer.
-            uStringBuilder.Length = (int)Length;
-            stringValue = uStringBuilder.ToString();
+            // The string keeps the number of bytes requested, not bytesRead. A short read
+            // therefore keeps the leftover characters from the buffer.
+            stringValue = System.Text.Encoding.Default.GetString(uStringBuffer, 0, (int)Length);
 
             return 1;
         }
@@ -372,7 +355,8 @@ namespace Project
             {
                 ReadString(hfile, 4, ref ID);
                 ReadUInt(hfile, ref Length);
-                ReadString(hfile, Length, ref Value);
+                // INFO values are NUL-terminated strings; the terminator is not part of the value.
+                ReadString(hfile, Length, ref Value); Value = Value.Trim(new char[] { '\0' });
 
                 switch (ID)
                 {
