@@ -38,7 +38,7 @@ namespace Project.Tests
 
 		static string Root()
 		{
-			string d = AppContext.BaseDirectory;
+			string d = Path.GetDirectoryName(typeof(LoaderTests).Assembly.Location);
 			while (!File.Exists(Path.Combine(d, "Project.sln")))
 				d = Path.GetDirectoryName(d.TrimEnd('/'));
 			return d;

@@ -29,7 +29,7 @@ namespace Project.Tests
         [Fact]
         public void PauseHoldsResumeGoesOnStopEnds()
         {
-            Assert.Equal(1, Wasapi.PcmPlay(run.Sox("44100", 3.5)));
+            Assert.Equal(1, Wasapi.PcmPlay(run.Sox("44100", 6)));
             Thread.Sleep(1200);
             Assert.Equal(PlayerFlags.PAUSE, Wasapi.PcmPause());
             Thread.Sleep(1200);
