@@ -3,6 +3,7 @@ using System.IO;
 using System.Security;
 using System.Threading;
 using System.Runtime.InteropServices;
+using Project;
 
 namespace IxraRia
 {

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
+using IxraRia;
 
 namespace Project
 {

@@ -248,6 +248,9 @@ namespace Project
         [DllImport("Ntdll.dll", EntryPoint = "NtClose")]
         private static extern UInt32 NtClose(IntPtr Handle);
 
+        [DllImport("ntdll.dll", EntryPoint = "RtlNtStatusToDosError")]
+        private static extern UInt32 RtlNtStatusToDosError(UInt32 Status);
+
         /////////////////////////////////////////////////
         // 
         // 64 bit Nt functions
@@ -540,10 +543,9 @@ namespace Project
 
             if(opnStatus != 0)
             {
-                // The top two severity bits are masked off so the NTSTATUS code fits an int for
-                // LastError. The result is looked up as a Win32 error number, so the description
-                // may not match.
-                LastError = (int)(opnStatus & 0x3FFFFFFF);
+                // The NTSTATUS is turned into the Win32 error it stands for, the kind of number
+                // LastError looks up.
+                LastError = (int)RtlNtStatusToDosError((UInt32)opnStatus);
                 return 0;
             }
             // Create file finishes here
@@ -638,7 +640,7 @@ namespace Project
 
             if(opnStatus != 0)
             {
-                LastError = (int)opnStatus & 0x3FFFFFFF;
+                LastError = (int)RtlNtStatusToDosError(opnStatus);
                 return 0;
             }
             // Create file finishes here
@@ -756,7 +758,7 @@ namespace Project
 
             if(output != 0)
             {
-                LastError = (int)(output & 0x3FFFFFFF);
+                LastError = (int)RtlNtStatusToDosError((UInt32)output);
                 return 0;
             }
             // Create file finishes here
@@ -788,7 +790,7 @@ namespace Project
                 {
                     // On a write failure the partial file is closed and deleted, so no truncated
                     // copy is left under the target name.
-                    LastError = (int)(output & 0x3FFFFFFF);
+                    LastError = (int)RtlNtStatusToDosError((UInt32)output);
                     NtClose(objHandle);
                     DeleteFile(fileName);
                     return 0;
@@ -859,7 +861,7 @@ namespace Project
 
             if(output != 0)
             {
-                LastError = (int)output & 0x3FFFFFFF;
+                LastError = (int)RtlNtStatusToDosError(output);
                 return 0;
             }
             // Create file finishes here
@@ -890,7 +892,7 @@ namespace Project
                                      IntPtr.Zero, IntPtr.Zero);
                 if(output != 0)
                 {
-                    LastError = (int)output & 0x3FFFFFFF;
+                    LastError = (int)RtlNtStatusToDosError(output);
                     NtClose(objHandle);
                     DeleteFile(fileName);
                     return 0;
@@ -1180,5 +1182,31 @@ namespace Project
             uJobInProgress = false;
         }
 
+    }
+
+    /// <summary>
+    /// Text of an error number, as the system words it.
+    /// </summary>
+    static class Win32error
+    {
+        private const Int32 FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
+        private const Int32 FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
+
+        [DllImport("kernel32.dll", EntryPoint = "FormatMessageW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern Int32 FormatMessage(Int32 dwFlags, IntPtr lpSource, Int32 dwMessageId, Int32 dwLanguageId,
+                                                  char[] lpBuffer, Int32 nSize, IntPtr Arguments);
+
+        /// <summary>
+        /// Returns 1 and the text for a code the system knows, 0 otherwise.
+        /// </summary>
+        public static int GetErrorDescription(int errorNumber, out string errorDescription)
+        {
+            char[] buffer = new char[512];
+            Int32 length = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero,
+                                         errorNumber, 0, buffer, buffer.Length, IntPtr.Zero);
+            errorDescription = new string(buffer, 0, length).TrimEnd();
+            if(length == 0) return 0;
+            return 1;
+        }
     }
 }

@@ -243,7 +243,7 @@ namespace Project
 		{
 			if (path.Length != 0)
 				{
-				int index = path.LastIndexOf('\\');
+				int index = path.LastIndexOfAny(new char[] { '\\', '/' });
 				if (index != -1)
 				{
 					index ++;
@@ -256,8 +256,8 @@ namespace Project
 						directory = string.Empty;
 					else
 						directory = path.Substring(0, length);
-					// Returns 1 when a backslash was found. Returns 0, with both outputs empty,
-					// for an empty path or one with no separator.
+					// Returns 1 when a separator ('\\' or the host's '/') was found. Returns 0, with
+					// both outputs empty, for an empty path or one with no separator.
 					return 1;
 				}
 			}
@@ -379,6 +379,7 @@ namespace Project
 		public uint SpecialExe;
 		public long FileSize;
 		public long BufferPosition;
-		public IntPtr hfile;
+		public IntPtr FileHandle;
+		public long CreationTime;
 	}
 }

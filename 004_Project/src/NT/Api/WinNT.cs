@@ -109,6 +109,32 @@ namespace NT.Api
 		internal string szCSDVersion;
 	};
 
+	[StructLayout(LayoutKind.Sequential)]
+	struct UNICODE_STRING
+	{
+		internal UInt16 Length;
+		internal UInt16 MaximumLength;
+		internal IntPtr Buffer;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	struct OBJECT_ATTRIBUTES
+	{
+		internal Int32 Length;
+		internal IntPtr RootDirectory;
+		internal IntPtr ObjectName;
+		internal UInt32 Attributes;
+		internal IntPtr SecurityDescriptor;
+		internal IntPtr SecurityQualityOfService;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	struct IO_STATUS_BLOCK
+	{
+		internal UInt32 status;
+		internal IntPtr information;
+	}
+
 	struct PROCESS_IMAGE_FILENAME
 	{
 		/// <summary>
@@ -1071,6 +1097,14 @@ namespace NT.Api
 							DevicePath = tmpPath;
 							return 0;
 						}
+					}
+
+					// A path rooted at '/', as the host's file dialogs give it, is taken by the NT
+					// calls as it stands after "\??\".
+					if (tmpPath[0] == '/')
+					{
+						DevicePath = @"\??\" + tmpPath;
+						return 0;
 					}
 
 					bool resolved = false;
