@@ -262,7 +262,7 @@ int ws_spawn(const char *app, const char *cmd, const void *env, int env_wide, co
         for (const char *c = env; *c; c += strlen(c) + 1) envp[n++] = strdup(c);
     for (i = 0; i < (int)ne; i++) if (!has_var(envp, environ[i])) envp[n++] = strdup(environ[i]);
     char **argv = calloc(argc + 4, sizeof *argv);
-    int managed = is_managed(path), k = 0;
+    int managed = is_managed(path), script = 0, k = 0;
     char mono[PATH_MAX] = "mono";
     if (managed) {
         ssize_t l = readlink("/proc/self/exe", mono, sizeof mono - 1);
@@ -276,6 +276,10 @@ int ws_spawn(const char *app, const char *cmd, const void *env, int env_wide, co
         sprintf(envp[n++], "WINSTUB_CMDLINE=%s", cmd ? cmd : app);
         envp[n] = malloc(40);
         sprintf(envp[n++], "WINSTUB_PPID=%ld", (long)getpid());
+    } else if ((script = access(path, X_OK) != 0)) {  /* written without the execute bit (any file runs on Windows) */
+        argv[k++] = "sh";
+        argv[k++] = path;
+        for (i = 1; i < argc; i++) argv[k++] = args[i];
     } else {
         for (i = 0; i < argc; i++) argv[k++] = args[i];
         if (!k) argv[k++] = path;
@@ -286,7 +290,8 @@ int ws_spawn(const char *app, const char *cmd, const void *env, int env_wide, co
     if (dir) posix_spawn_file_actions_addchdir_np(&fa, dir);
     pid_t pid;
     int r = managed && !strchr(mono, '/') ? posix_spawnp(&pid, mono, &fa, NULL, argv, envp)
-                                          : posix_spawn(&pid, managed ? mono : path, &fa, NULL, argv, envp);
+                                          : posix_spawn(&pid, managed ? mono : script ? "/bin/sh" : path,
+                                                        &fa, NULL, argv, envp);
     posix_spawn_file_actions_destroy(&fa);
     for (i = 0; i < n; i++) free(envp[i]);
     for (i = 0; i < argc; i++) free(args[i]);

@@ -54,7 +54,7 @@ namespace Project.Tests
             return b;
         }
 
-        public byte[] Capture() { return File.ReadAllBytes(Path.Combine(Dir, "capture.wav")).Skip(44).ToArray(); }
+        public new byte[] Capture() { return File.ReadAllBytes(Path.Combine(Dir, "capture.wav")).Skip(44).ToArray(); }
 
         protected override void Dispose(bool disposing)
         {
