@@ -138,9 +138,34 @@ HANDLE OpenFileMappingW(DWORD access, BOOL inherit, const WCHAR *name)
     return h ? OK(h) : FAIL(2, NULL);
 }
 
-typedef struct view { void *p; size_t n; struct view *next; } view;
-static view *views;
-static pthread_mutex_t views_lock = PTHREAD_MUTEX_INITIALIZER;
+/* mmap'ed ranges handed out, by list: views of sections, and VirtualAlloc's regions */
+typedef struct range { void *p; size_t n; struct range *next; } range;
+typedef struct { range *head; pthread_mutex_t lock; } ranges;
+static ranges views = { NULL, PTHREAD_MUTEX_INITIALIZER }, regions = { NULL, PTHREAD_MUTEX_INITIALIZER };
+
+static void *keep_range(ranges *l, void *p, size_t n)
+{
+    range *r = malloc(sizeof *r);
+    r->p = p; r->n = n;
+    pthread_mutex_lock(&l->lock);
+    r->next = l->head; l->head = r;
+    pthread_mutex_unlock(&l->lock);
+    return OK(p);
+}
+
+/* unmaps the range that starts at p: 1, or 0 (error 487) when p is none of the list's */
+static BOOL drop_range(ranges *l, void *p)
+{
+    pthread_mutex_lock(&l->lock);
+    range **pr = &l->head, *r;
+    while ((r = *pr) && r->p != p) pr = &r->next;
+    if (r) *pr = r->next;
+    pthread_mutex_unlock(&l->lock);
+    if (!r) return FAIL(487, 0);
+    munmap(r->p, r->n);
+    free(r);
+    return OK(1);
+}
 
 void *MapViewOfFile(HANDLE h, DWORD access, DWORD offhi, DWORD offlo, size_t n)
 {
@@ -152,26 +177,10 @@ void *MapViewOfFile(HANDLE h, DWORD access, DWORD offhi, DWORD offlo, size_t n)
     int prot = access & 2 ? PROT_READ | PROT_WRITE : PROT_READ;   /* FILE_MAP_WRITE */
     void *p = n ? mmap(NULL, n, prot, MAP_SHARED, o->fd, off) : MAP_FAILED;
     if (p == MAP_FAILED) return FAIL(n ? ws_errno_to_win32(errno) : 87, NULL);
-    view *v = malloc(sizeof *v);
-    v->p = p; v->n = n;
-    pthread_mutex_lock(&views_lock);
-    v->next = views; views = v;
-    pthread_mutex_unlock(&views_lock);
-    return OK(p);
+    return keep_range(&views, p, n);
 }
 
-BOOL UnmapViewOfFile(void *p)
-{
-    pthread_mutex_lock(&views_lock);
-    view **pv = &views, *v;
-    while ((v = *pv) && v->p != p) pv = &v->next;
-    if (v) *pv = v->next;
-    pthread_mutex_unlock(&views_lock);
-    if (!v) return FAIL(487, 0);
-    munmap(v->p, v->n);
-    free(v);
-    return OK(1);
-}
+BOOL UnmapViewOfFile(void *p) { return drop_range(&views, p); }
 
 /* ---- processes ---- */
 
@@ -600,35 +609,18 @@ BOOL MoveFileW(const WCHAR *from, const WCHAR *to)
 
 /* ---- memory ---- */
 
-typedef struct region { void *p; size_t n; struct region *next; } region;
-static region *regions;
-static pthread_mutex_t regions_lock = PTHREAD_MUTEX_INITIALIZER;
-
 void *VirtualAlloc(void *addr, size_t n, DWORD type, DWORD protect)
 {
     if (!IS_NULLP(addr) && !(type & 0x2000)) return OK(addr);   /* committing reserved pages */
     void *p = mmap(NULL, n, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
     if (p == MAP_FAILED) return FAIL(8, NULL);
-    region *r = malloc(sizeof *r);
-    r->p = p; r->n = n;
-    pthread_mutex_lock(&regions_lock);
-    r->next = regions; regions = r;
-    pthread_mutex_unlock(&regions_lock);
-    return OK(p);
+    return keep_range(&regions, p, n);
 }
 
 BOOL VirtualFree(void *p, size_t n, DWORD type)
 {
     if (!(type & 0x8000)) return OK(1);                   /* decommit: the pages stay */
-    pthread_mutex_lock(&regions_lock);
-    region **pr = &regions, *r;
-    while ((r = *pr) && r->p != p) pr = &r->next;
-    if (r) *pr = r->next;
-    pthread_mutex_unlock(&regions_lock);
-    if (!r) return FAIL(487, 0);
-    munmap(r->p, r->n);
-    free(r);
-    return OK(1);
+    return drop_range(&regions, p);
 }
 
 void RtlZeroMemory(void *p, size_t n) { memset(p, 0, (uint32_t)n); }
