@@ -107,7 +107,7 @@ static NTSTATUS nt_create(HANDLE *out, uint32_t access, OBJECT_ATTRIBUTES *oa, I
         info = disp == 0 ? 0 : tr ? 3 : 1;
         int mode = wr || tr ? (rd ? O_RDWR : O_WRONLY) : O_RDONLY;
         fd = s ? -1 : open(p, mode | (tr ? O_TRUNC : 0) | O_CLOEXEC);
-        if (fd < 0 && !s && !wr && !tr && errno == EACCES) fd = open(p, O_PATH | O_CLOEXEC);   /* attributes only */
+        if (fd < 0 && !s && !rd && !wr && !tr && errno == EACCES) fd = open(p, O_PATH | O_CLOEXEC);   /* attributes only */
     }
     if (!s && fd < 0) s = missing(p, errno);
     if (s) { free(p); *out = NULL; return done(io, s, 0); }

@@ -324,6 +324,46 @@ namespace IxraRia
 		}
 		//== === == === == === == === == === ==
 		#region "WriteRegistry"
+		public static UInt32 GetAudioEngine(UInt32 EngineID, out bool Available, out bool Selected)
+		{
+			Available = true; Selected = false;
+			UInt32 ver;
+			switch (EngineID)
+			{
+				case PLAYER_WASAPI: //(0) WASAPI (Windows Vista+)
+					if (uPlayMethod == PLAYER_WASAPI) { Selected = true; }
+					WinNT.NtGetVersion(out ver);
+					// 0x0600 is the first version with WASAPI. On anything older the engine is
+					// reported as unavailable.
+					if (ver < 0x0600) { Available = false; }
+					break;
+				case PLAYER_MME: //(1) MME
+					if (uPlayMethod == PLAYER_MME) { Selected = true; }
+					break;
+				case PLAYER_DS: //(2) DirectSound
+					if(uPlayMethod == PLAYER_DS) { Selected = true; }
+					break;
+				case PLAYER_WASAPI_SHARED: //(3) WASAPI Shared (Windows Vista+)
+					if (uPlayMethod == PLAYER_WASAPI_SHARED) { Selected = true; }
+					WinNT.NtGetVersion(out ver);
+					if (ver < 0x0600) { Available = false; }
+					break;
+				case PLAYER_WASAPI_TIMER: //(4) WASAPI Timer
+					if(uPlayMethod == PLAYER_WASAPI_TIMER) { Selected = true; }
+					WinNT.NtGetVersion(out ver);
+					if(ver < 0x0600) { Available = false; }
+					break;
+				case PLAYER_WASAPI_HYBRID: //(5) WASAPI Hybrid
+					if (uPlayMethod == PLAYER_WASAPI_HYBRID) { Selected = true; }
+					WinNT.NtGetVersion(out ver);
+					if (ver < 0x0600) { Available = false; }
+					break;
+				default:
+					// For an unknown id, Available is left true and Selected false.
+					return 0xC000000D; //STATUS_INVALID_PARAMETER
+			}
+			return 0; //STATUS_SUCCESS
+		}
 		/// <summary>
 		/// Indexes are 1-based and match GetSkinPreview. Anything else returns an empty string.
 		/// </summary>

@@ -396,15 +396,14 @@ namespace Project
 			driveLetter = 0;
 			devicePath = path;
 
-			// Only "X:..." paths are converted, to "\??\X:..."; any other path, such as a device
-			// path, passes through unchanged with drive letter 0. The path must have at least two
-			// characters.
+			// Only "X:..." paths are converted; any other path, such as a device path, passes
+			// through unchanged with drive letter 0. The path must have at least two characters.
 			if (path[1] == ':')
 			{
 				// Drive letters are stored as 1 for 'A', 3 for 'C' (the character minus '@'); 0
 				// means no drive letter, as for a path that is already a device path.
 				driveLetter = path[0] - '@';
-				ReturnStatus = NT.Api.WinNT.DosPathNameToNtPathName(path, out devicePath);
+				ReturnStatus = NT.Api.WinNT.GetDevicePathName(path, out devicePath);
 			}
 
 			if (ReturnStatus == 0)
@@ -889,9 +888,9 @@ namespace Project
 			
 			Parent = audioPath.Substring(0, ConvertedExtPos);
 			
-			// The parent "\??" means the root folder is a volume root, which has no siblings to
-			// move to.
-			if (Parent == "\\??")
+			// The parent "\Device" means the root folder is a volume root, which has no siblings
+			// to move to.
+			if (Parent == "\\Device")
 				return 0;
 
 			string[] ReadFileList = null;
@@ -1125,26 +1124,27 @@ namespace Project
 
 		private static uint DevicePathToDosPath(string devicePath, int driveLetter, out string path)
 		{
-			// Only "\??\X:\..." paths with a known drive letter are converted. The next backslash
-			// is searched from index 4, past "\??\" (4 characters).
-			if (devicePath != null && devicePath.Length >= 7 && driveLetter != 0 && devicePath.StartsWith("\\??\\"))
+			// Only "\Device\..." paths with a known drive letter are converted. The next backslash
+			// is searched from index 14, past "\Device\" (8 characters) and at least six
+			// characters of device name.
+			if (devicePath != null && devicePath.Length >= 14 && driveLetter != 0 && devicePath.StartsWith("\\Device\\"))
 			{
 				uint ReturnStatus;
 
-				if (devicePath.IndexOf('\\', 4) != -1)
+				if (devicePath.IndexOf('\\', 14) != -1)
 				{
 					string DosMountPoint;
 					string DevicePath;
 					// Inverse of ToDevicePath: 1 gives 'A', 3 gives 'C'.
 					char letter = (char)('@' + driveLetter);
 					path = letter + ":";
-					ReturnStatus = NT.Api.WinNT.DosPathNameToNtPathName(path, out DevicePath);
+					ReturnStatus = NT.Api.WinNT.GetDevicePathName(path, out DevicePath);
 					
 					if (ReturnStatus == 0)
 					{
 						// Keeps the tail of the device path from the length of the drive's device
-						// name ("\??\X:\") minus one, so the tail starts with its separating
-						// backslash, and adds it after "X:".
+						// name minus one, so the tail starts with its separating backslash, and
+						// adds it after "X:".
 						DosMountPoint = devicePath.Substring(DevicePath.Length - 1);
 						path += DosMountPoint;
 						return 0;

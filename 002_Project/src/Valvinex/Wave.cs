@@ -206,6 +206,17 @@ namespace Valvinex
             public UInt32 wOffset;           //  4  SOUND OFFSET = 0
             public UInt32 wBlocSize;         //  4  BLOCK ALIGN  = 0
         }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WAVEFORMATEX
+        {
+            public UInt16 wFormatTag;
+            public UInt16 nChannels;
+            public UInt32 nSamplesPerSec;
+            public UInt32 nAvgBytesPerSec;
+            public UInt16 nBlockAlign;
+            public UInt16 wBitsPerSample;
+            public UInt16 cbSize;
+        }
         /// <summary>
         /// Sequential layout with no gaps: 48 bytes, written to disk exactly as laid out, so field
         /// order and sizes must not change. cbSize is four bytes here, which is why the format

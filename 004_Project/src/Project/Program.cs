@@ -22,6 +22,9 @@ namespace Project
 			if (args.Length != 0 && args[0].ToLower() == "/install")
 			{
 				Application.Run(new formMain());
+				// After a cancel the harmonizer may still be in its pass: its buffers are freed once it ends.
+				while (Harmo.JobInProgress)
+					System.Threading.Thread.Sleep(20);
 				// clean.exe is started only after a completed run (Screen7 sets CleanUp).
 				Harmo.StartCleanup();
 				Harmo.FreeMemory();

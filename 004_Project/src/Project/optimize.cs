@@ -208,13 +208,13 @@ namespace Project
 				if (ret != INVALID_FILE_ATTRIBUTES)
 				{
 					// A path that exists and is a directory is returned unchanged. Otherwise the
-					// text after the last backslash is dropped.
+					// text after the last separator is dropped.
 					ret &= FILE_ATTRIBUTE_DIRECTORY;
 					if (ret != 0)
 						return path;
 				}
-				// If no backslash is present, the method returns an empty string.
-				int index = path.LastIndexOf('\\');
+				// If no separator is present, the method returns an empty string.
+				int index = path.LastIndexOfAny(new char[] { '\\', '/' });
 				if (index != -1)
 				{
 					string	str = path.Substring(0, index);
