@@ -305,7 +305,9 @@ namespace Project
             IO_STATUS_BLOCK IoStatusBlock;
             IntPtr hflac = NULL;
 
+            uniFileName.Buffer = Marshal.StringToHGlobalUni(metaFile);
             ntStatus = NtOpenFile(out hflac, desiredAccess, ref fileAttribute, out IoStatusBlock, Flac.FILE_SHARE_READ, options);
+            Marshal.FreeHGlobal(uniFileName.Buffer);
             if (ntStatus == STATUS_SUCCESS)
             {
                 //get size
@@ -404,6 +406,11 @@ namespace Project
                     do
                     {
                         Flac.ReadFile(hflac, ref tag, 4, out readBytes, 0);
+                        if (readBytes != 4)
+                        {
+                            retCode = STATUS_END_OF_FILE;
+                            break;
+                        }
                         if ((tag & 0x80) != 0)
                         {
                             lastTag = true;
@@ -477,6 +484,11 @@ namespace Project
                     do
                     {
                         Flac.ReadFile(hflac, ref tag, 4, out readBytes, 0);
+                        if (readBytes != 4)
+                        {
+                            ntStatus = STATUS_END_OF_FILE;
+                            break;
+                        }
                         if ((tag & 0x80) != 0)
                         {
                             lastTag = true;
@@ -569,6 +581,9 @@ namespace Project
         public static uint FlacDecode(IntPtr soundBufferPtr)
         {
             uLastError = 0;
+            uFlacBufferIndex = 0;
+            uBitReader = 0;
+            uBitReaderLength = 0;
             uint retCode = 0;
            
             //Verify magic
@@ -1002,7 +1017,7 @@ namespace Project
                     rLen = readUint(5);
                     for (long j = start; j < end; j++)
                     {
-                        result[j] = readUint(rLen);
+                        result[j] = readSignedInt(rLen);
                     }
                 }
 
@@ -1086,7 +1101,7 @@ namespace Project
                     return -1;
 
                 shiftBits = 64 - n;
-                ulong retVal = uBitReader >> shiftBits;
+                ulong retVal = (n == 0) ? 0 : uBitReader >> shiftBits;
 
                 uBitReader <<= n;
                 uBitReaderLength -= n;
