@@ -204,6 +204,7 @@ namespace IxraRia
 
             NTapi.UNICODE_STRING filePath;
             
+            GCHandle pathHandle = GCHandle.Alloc(metaFile, GCHandleType.Pinned);
             RtlInitUnicodeString(out filePath, metaFile);
 
             NTapi.OBJECT_ATTRIBUTES FileAttributes;
@@ -217,6 +218,7 @@ namespace IxraRia
             IntPtr hFile = NULL;
 
             ntRes = NtOpenFile(out hFile, FileAccess, ref FileAttributes, out FileStatus, FILE_SHARE_READ, FileOptions);
+            pathHandle.Free();
             if (ntRes == 0)
             {
                 UInt32 ioSize;
@@ -357,7 +359,7 @@ namespace IxraRia
             if (datalenght == 0)
                 datalenght = blocSize - offset;
 
-            uStreamSize = datalenght;
+            uStreamSize = blocSize - offset;
 
             if ((blocSize & 1) != 0)
                 blocSize++;
