@@ -217,6 +217,7 @@ namespace IxraRia
             ClearTagValues();
 
             NTapi.UNICODE_STRING filePath;
+            GCHandle pathHandle = GCHandle.Alloc(metaFile, GCHandleType.Pinned);
             RtlInitUnicodeString(out filePath, metaFile);
 
             NTapi.OBJECT_ATTRIBUTES FileAttributes;
@@ -230,6 +231,7 @@ namespace IxraRia
             IntPtr hFile = NULL;
 
             ntRes = NtOpenFile(out hFile, FileAccess, ref FileAttributes, out FileStatus, FILE_SHARE_READ, FileOptions);
+            pathHandle.Free();
             if (ntRes == 0)
             {
                 UInt32 bytesPerSector;
