@@ -383,7 +383,7 @@ namespace IxraRia
                     ActualLenght++;
                     RealLenght = MaxLenght - ActualLenght;
                     if (RealLenght > 0)
-                        ST1 = System.Text.Encoding.Default.GetString(MetaBuffer, StringIndex + ActualLenght, RealLenght);
+                        ST1 = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(MetaBuffer, StringIndex + ActualLenght, RealLenght);
                     break;
                 case 3: // UTF8
                     ActualLenght++;
@@ -778,7 +778,7 @@ namespace IxraRia
             {
                 DataIdentifier = BitConverter.ToUInt32(metaBuffer, (int)metaIndex);
                 metaIndex += 4;
-                DataLenght = ToBInt32(metaBuffer, (int)metaIndex);
+                DataLenght = FromSynchsafe(ToBInt32(metaBuffer, (int)metaIndex));
                 metaIndex += 4;
                 metaIndex += 2;
 
