@@ -12,7 +12,7 @@ namespace IxraRia
         private static IntPtr NULL = IntPtr.Zero;
 
         private const int DOS_LOADER = 1;
-        private const uint TAG = 0x00544147;
+        private const uint TAG = 0x00474154;
         private const uint ID3 = 0x00334449;  //ID3 tag
         private const UInt32 STATUS_SUCCESS = 0x00000000;
         private const int FILE_READ_DATA = 0x0001;
@@ -800,7 +800,7 @@ namespace IxraRia
                             {
                                 case 1:
                                 case 2:
-                                    headerSize = (144 * frameBitRate * 1000) / samplingFrequency;
+                                    headerSize = (((mpegAudioLayerId == 1 && mpegAudioId != 3) ? 72u : 144u) * frameBitRate * 1000) / samplingFrequency;
                                     headerSize += paddingBitRshift;
                                     break;
 
