@@ -302,7 +302,7 @@ namespace IxraRia
             long FileDurationInSeconde;
             // On ajoute 1 sec de sécurité, permet d'atteindre 100% à la fin de process réel
             FileDurationInSeconde = FileSize / uBytesPerSecondes;
-            FileDurationInSeconde -= 1000;
+            FileDurationInSeconde += 1000;
             return 68000 / FileDurationInSeconde;
         }
     }
