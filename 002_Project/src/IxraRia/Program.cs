@@ -85,6 +85,11 @@ namespace IxraRia
             }
 
             hMutex = CreateMutex(NULL,true,"11A71F21-BC9A-5BE4-0000-000000000000");
+            if (hMutex != NULL && Marshal.GetLastWin32Error() == 183) //ERROR_ALREADY_EXISTS
+            {
+                CloseHandle(hMutex);
+                return false;
+            }
 
             return true;
         
