@@ -932,8 +932,8 @@ namespace IxraRia
 			if (value32 == 1) { uRepeat = true; } else { uRepeat = false; }
 			valueSIZE = sizeof(UInt32);
 			Status = RegQueryValueEx(phkResult, SZ_REG_BITDEPTH, NULL, out value32Type, ref value32, ref valueSIZE);
-			// Here only 0x10 maps to 16. Every other value, including 0x18, loads as 32.
-			if (value32 == 0x10) { uBitDepth = 16; } else { uBitDepth = 32; }
+			// Here 0x10 maps to 16 and 0x18 to 24. Every other value loads as 32.
+			if (value32 == 0x10) { uBitDepth = 16; } else if (value32 == 0x18) { uBitDepth = 24; } else { uBitDepth = 32; }
 			// This resets the byte count to 48 before the second string query.
 			valueSIZE = valueString.Length;
 			value = null;
