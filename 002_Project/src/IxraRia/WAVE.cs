@@ -993,17 +993,26 @@ namespace IxraRia
 
 		// Aiff
 
+        private static void PutBigEndian(byte[] dest, int offset, UInt64 value, int count)
+        {
+            for (int i = count - 1; i >= 0; i--)
+            {
+                dest[offset + i] = (byte)value;
+                value >>= 8;
+            }
+        }
+
         public unsafe static int WriteAiffc(IntPtr pSoundBuffer, uint bufferSize, uint samplingFrequency, int bitDepth)
         {
-            // Writes the buffer as Trackout.aifc in the current directory, with the header taken
-            // from AIFFFORMAT as it lies in memory. File handling and return value follow
+            // Writes the buffer as Trackout.aifc in the current directory, with the header packed
+            // big-endian from the AIFFFORMAT fields. File handling and return value follow
             // WriteWave.
             System.IntPtr	lpNull			= System.IntPtr.Zero;
             AIFFFORMAT		pAiffInfo;
             pAiffInfo						= new AIFFFORMAT();
             uint rawDataSize = 0;
 
-			rawDataSize = (uint)(sizeof(AIFFFORMAT) - 8);
+			rawDataSize = (uint)(54 - 8);
 
 			pAiffInfo.sForm					= StringToFOURCC("FORM", 0);
 			pAiffInfo.sAiff					= StringToFOURCC("AIFC", 0);
@@ -1014,8 +1023,10 @@ namespace IxraRia
 			// bytes at 16-bit gives 176400/16*8/2 = 44100.
 			pAiffInfo.numSampleFrames		= bufferSize/(uint)bitDepth*8/2;
 			pAiffInfo.sampleSize			= (ushort)bitDepth;
-			pAiffInfo.sampleRateM			= 0;
-			pAiffInfo.sampleRate			= 0;
+			int rateShift = 0;
+			while (samplingFrequency != 0 && ((UInt64)samplingFrequency << rateShift) < 0x8000000000000000UL) rateShift++;
+			pAiffInfo.sampleRateM			= (short)(samplingFrequency == 0 ? 0 : 16383 + 63 - rateShift);
+			pAiffInfo.sampleRate			= (UInt64)samplingFrequency << rateShift;
 			pAiffInfo.wComSize				= 18;
 			pAiffInfo.wSsndSize				= bufferSize;
 			pAiffInfo.wOffset				= 0;
@@ -1031,11 +1042,27 @@ namespace IxraRia
             }
 
             UInt32 dwNumberOfBytesToWrite	= 0;
-			dwNumberOfBytesToWrite			= (uint)sizeof(AIFFFORMAT);
+			byte[] header					= new byte[54];
+			BitConverter.GetBytes(pAiffInfo.sForm).CopyTo(header, 0);
+			PutBigEndian(header, 4, pAiffInfo.wFormSize, 4);
+			BitConverter.GetBytes(pAiffInfo.sAiff).CopyTo(header, 8);
+			BitConverter.GetBytes(pAiffInfo.sComm).CopyTo(header, 12);
+			PutBigEndian(header, 16, pAiffInfo.wComSize, 4);
+			PutBigEndian(header, 20, pAiffInfo.numChannels, 2);
+			PutBigEndian(header, 22, pAiffInfo.numSampleFrames, 4);
+			PutBigEndian(header, 26, pAiffInfo.sampleSize, 2);
+			PutBigEndian(header, 28, (ushort)pAiffInfo.sampleRateM, 2);
+			PutBigEndian(header, 30, pAiffInfo.sampleRate, 8);
+			BitConverter.GetBytes(pAiffInfo.sSsnd).CopyTo(header, 38);
+			PutBigEndian(header, 42, pAiffInfo.wSsndSize, 4);
+			PutBigEndian(header, 46, pAiffInfo.wOffset, 4);
+			PutBigEndian(header, 50, pAiffInfo.wBlocSize, 4);
+			dwNumberOfBytesToWrite			= (uint)header.Length;
 
             UInt32 dwNumberOfBytesWritten	= 0;
             int rc;
-            byte* pc						= (byte*)&pAiffInfo;
+            byte* pc						= stackalloc byte[header.Length];
+            System.Runtime.InteropServices.Marshal.Copy(header, 0, (IntPtr)pc, header.Length);
 			IntPtr ptr						= (IntPtr)pc; 
 
             rc = WriteFile(hFile, ptr, dwNumberOfBytesToWrite, out dwNumberOfBytesWritten, lpNull);
