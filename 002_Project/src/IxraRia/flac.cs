@@ -167,9 +167,8 @@ namespace IxraRia {
                     return 0;
                 }
                 long l = (long)uBitDepth;
-                l >>= 3;
                 l *= (long)uChannels;
-                l = uStreamSize / l;
+                l = uStreamSize * 8 / l;
                 // Single-precision arithmetic makes the result approximate, with larger error for
                 // long files.
                 float f = 10000000.0f / (float)uSamplingFrequency;
@@ -203,6 +202,7 @@ namespace IxraRia {
             UNICODE_STRING objectName;
             // The name goes to NtOpenFile unchanged, so it must be an NT object path such as
             // \??\C:\..., not a plain Win32 path. Attribute 0 makes the lookup case-sensitive.
+            GCHandle namePin = GCHandle.Alloc(metaFile, GCHandleType.Pinned);
             RtlInitUnicodeString(out objectName, metaFile);
             OBJECT_ATTRIBUTES objectAttributes;
             InitializeObjectAttributes(out objectAttributes, ref objectName, 0, NULL, NULL);
@@ -215,6 +215,7 @@ namespace IxraRia {
             IntPtr handle = NULL;
             // Read sharing only: the open fails while another handle holds write access.
             status = NtOpenFile(out handle, desiredAccess, ref objectAttributes, out ioStatusBlock, FILE_SHARE_READ, openOptions);
+            namePin.Free();
             if(status == 0) {
                 uint uFlag = 0;
                 status = NtReadFile(handle, NULL, NULL, NULL, out ioStatusBlock, ref uFlag, 4, NULL, NULL);
