@@ -82,9 +82,10 @@ namespace Project.Tests
         [Fact]
         public void Aiff16And24()
         {
+            foreach (string kind in new[] { ".aiff", ".aifc" })
             foreach (int bits in new[] { 16, 24 })
             {
-                string aiff = Synth("a" + bits + ".aiff", bits);
+                string aiff = Synth("a" + bits + kind, bits);
                 Assert.Equal(Raw(aiff, bits), Load(aiff, 44100, bits));
             }
         }

@@ -206,7 +206,14 @@ namespace Project
 			                BitDepth = SampleSize;
 			                uBitDepth = SampleSize;
 
-						    if (ChunkSize > 18) SetFilePointerEx(hfile , ChunkSize - 18, 0, FILE_CURRENT);
+						    if (ChunksType == "AIFC" && ChunkSize >= 22)
+						    {
+						        string CompressionType = string.Empty;
+						        ReadString(hfile, 4, ref CompressionType);
+						        BigEndian = CompressionType != "sowt";
+						        SetFilePointerEx(hfile, ChunkSize - 22, 0, FILE_CURRENT);
+						    }
+						    else if (ChunkSize > 18) SetFilePointerEx(hfile , ChunkSize - 18, 0, FILE_CURRENT);
 						    break;
 						case "SSN":
 						case "SSND":
@@ -242,7 +249,7 @@ namespace Project
 
 	
 						default:
-						    SetFilePointerEx(hfile, ChunkSize, 0, FILE_CURRENT);
+						    SetFilePointerEx(hfile, (long)ChunkSize + (ChunkSize & 1), 0, FILE_CURRENT);
 						    break;
 			        }
 			    }
@@ -298,6 +305,7 @@ namespace Project
 							DecodeBloc24A02(bufferTemp, blocLen, ref CurrentBuffer);
 							break;
 					case 25://little endian
+							DecodeBlocLE(bufferTemp, blocLen, ref CurrentBuffer);
 							break;
 				}
 
@@ -585,7 +593,7 @@ namespace Project
 						    break;
 
 						default:
-						    Aiff.SetFilePointerEx(hfile, ChunkSize, 0, FILE_CURRENT);
+						    Aiff.SetFilePointerEx(hfile, (long)ChunkSize + (ChunkSize & 1), 0, FILE_CURRENT);
 						    break;
 
 			        }
