@@ -210,14 +210,14 @@ static HRESULT buf_play(dsbuffer *b, uint32_t r1, uint32_t r2, uint32_t flags)
     return r;
 }
 
-static HRESULT buf_setformat(dsbuffer *b, const WAVEFORMATEX *f, int32_t *retval)
+static HRESULT buf_setformat(dsbuffer *b, const WAVEFORMATEX *f)
 {
     if (!(b->flags & DSBCAPS_PRIMARYBUFFER)) return DSERR_INVALIDCALL;
     if (b->level < DSSCL_PRIORITY) return DSERR_PRIOLEVELNEEDED;
     if (!f) return DSERR_INVALIDPARAM;
     if (!format_ok(f)) return DSERR_BADFORMAT;
     b->fmt = *f;
-    return ok(retval);
+    return S_OK;
 }
 
 static HRESULT buf_stop(dsbuffer *b, int32_t *retval)
@@ -323,12 +323,12 @@ static HRESULT ds_getcaps(dsound *d, DSCAPS *caps, int32_t *retval)
     return ok(retval);
 }
 
-static HRESULT ds_setcooperativelevel(dsound *d, void *hwnd, uint32_t level, int32_t *retval)
+static HRESULT ds_setcooperativelevel(dsound *d, void *hwnd, uint32_t level)
 {
     if (!d->initialized) return DSERR_UNINITIALIZED;
     if (!hwnd || level < DSSCL_NORMAL || level > DSSCL_WRITEPRIMARY) return DSERR_INVALIDPARAM;
     d->level = level;
-    return ok(retval);
+    return S_OK;
 }
 
 /* one device, the default one: NULL is the only device GUID it answers to */

@@ -54,6 +54,7 @@ namespace Project.Tests
             Assert.Equal(PlayerFlags.PLAY, DirectSound.PcmPause());
             Thread.Sleep(800);
             DirectSound.PcmStop();
+            Assert.Equal(PlayerFlags.STOP, DirectSound.PcmPause());
             DirectSound.PcmEnd();
             byte[] cap = run.Capture(), pcm = run.Pcm();
             int n = PlayedPcm(cap, pcm, out int start);

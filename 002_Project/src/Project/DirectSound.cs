@@ -169,6 +169,7 @@ namespace Project {
         uint dwReserved2, 
         int dwFlags);
       int SetCurrentPosition(uint dwNewPosition);
+      [PreserveSig]
       int SetFormat(ref WAVEFORMATEX pcfxFormat);
       int SetVolume(int volume);
       int SetPan(uint pan);
@@ -211,6 +212,7 @@ namespace Project {
         IDirectSoundBuffer bufferOriginal, 
         [In, MarshalAs(UnmanagedType.Interface)] 
         IDirectSoundBuffer bufferDuplicate);
+      [PreserveSig]
       int SetCooperativeLevel(IntPtr HWND, int dwLevel);
       int Compact();
       int GetSpeakerConfig(IntPtr pdwSpeakerConfig);
@@ -409,9 +411,9 @@ namespace Project {
         case DSThreadQuery.Pause:
           uDSThreadQueryUser = DSThreadQuery.Play;
           return PlayerFlags.PLAY;
-        // A stop request pending on a running thread makes a pause call throw.
+        // A stop request pending on a running thread reports STOP.
         case DSThreadQuery.Stop:
-          throw new System.ArgumentNullException();
+          return PlayerFlags.STOP;
       }
       return PlayerFlags.STOP;
     } // PcmPause
