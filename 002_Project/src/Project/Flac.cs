@@ -1102,7 +1102,7 @@ namespace Project
                     n = readUint(5);
                     for (long j = start; j < end; j++)
                     {
-                        result[j] = readUint(n);
+                        result[j] = (n == 0) ? 0 : readSignedInt(n);
                     }
                 }
             }
