@@ -355,6 +355,21 @@ namespace Project.Tests
             Close(form);
         }
 
+        [Theory]
+        [InlineData("wav")]
+        [InlineData("mp3v23")]
+        [InlineData("mp3v24")]
+        public void ATagCutShortByTheEndOfTheFileIsLeft(string kind)
+        {
+            string file = Tagged(Folder("cut-" + kind), kind);
+            byte[] b = File.ReadAllBytes(file);
+            int list = kind == "wav" ? Enumerable.Range(0, b.Length - 4).First(i => b[i] == 'L' && b[i + 1] == 'I' && b[i + 2] == 'S' && b[i + 3] == 'T') : 0;
+            File.WriteAllBytes(file, b.Take(list + 16).ToArray());
+            var read = new Thread(() => IDTag.GetMetaData(file)) { IsBackground = true };
+            read.Start();
+            Assert.True(read.Join(5000));
+        }
+
         [Fact]
         public void AFileWithoutTagsShowsEmptyFields()
         {

@@ -311,9 +311,9 @@ namespace Project
                     strIndex = strIndex + 2;
                     sVal = System.Text.Encoding.BigEndianUnicode.GetString(uStringBuffer, strIndex, Math.Max(0, l - strIndex));
                     break;
-                case 0: //ASCII
+                case 0: //ISO-8859-1
                     strIndex = strIndex + 1;
-                    sVal = System.Text.Encoding.Default.GetString(uStringBuffer, strIndex, Math.Max(0, l - strIndex));
+                    sVal = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(uStringBuffer, strIndex, Math.Max(0, l - strIndex));
                     break;
                 case 3://UTF8
                     strIndex = strIndex + 1;
@@ -353,7 +353,7 @@ namespace Project
 
             do
             {
-                ReadString(hfile, 4, ref ID);
+                if (ReadString(hfile, 4, ref ID) == 0) { break; }
                 ReadUInt(hfile, ref Length);
                 // INFO values are NUL-terminated strings; the terminator is not part of the value.
                 ReadString(hfile, Length, ref Value); Value = Value.Trim(new char[] { '\0' });
@@ -447,7 +447,7 @@ namespace Project
 
             do
             {
-                ReadString(hfile, 4, ref ID);
+                if (ReadString(hfile, 4, ref ID) == 0) { return; }
                 ReadUInt(hfile, 4, ref Length);
                 Length = FromSynchsafe(Length);
 
@@ -500,7 +500,7 @@ namespace Project
 
             do
             {
-                ReadString(hfile, 4, ref ID);
+                if (ReadString(hfile, 4, ref ID) == 0) { return; }
                 ReadUInt(hfile, 4, ref Length);
                 ReadUInt(hfile, 2, ref flags);
 
