@@ -238,7 +238,7 @@ namespace Project
 
                 case 0x00:                                                          // ISO 8859-1
                     offset++;
-                    temp = System.Text.Encoding.Default.GetString(metaBuffer, ofs + offset, buffSize - offset);
+                    temp = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(metaBuffer, ofs + offset, buffSize - offset);
                     break;
 
                 case 0x03:                                                          // UTF-8
@@ -272,6 +272,8 @@ namespace Project
         /// </summary>
         public static void ReadChunkID3(byte[] metaBuffer, uint metaLenght)
         {
+            ClearTagValues();
+
             if (metaBuffer == null || metaBuffer.Length < 10)                      // ID3 header is 10 bytes
                 return;
 
