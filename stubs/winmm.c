@@ -28,12 +28,13 @@
 #define WHDR_ENDLOOP 0x8
 #define WHDR_INQUEUE 0x10
 
-/* WAVEHDR as the caller lays it out (Mme.cs declares dwUser as 32 bits: dwFlags@20, dwLoops@24) */
 typedef struct WAVEHDR {
     char *lpData;
-    uint32_t dwBufferLength, dwBytesRecorded, dwUser, dwFlags, dwLoops;
+    uint32_t dwBufferLength, dwBytesRecorded;
+    uintptr_t dwUser;
+    uint32_t dwFlags, dwLoops;
     struct WAVEHDR *lpNext;
-    uint32_t reserved;
+    uintptr_t reserved;
 } WAVEHDR;
 _Static_assert(sizeof(WAVEHDR) == 48, "managed WAVEHDR is 48 bytes");
 

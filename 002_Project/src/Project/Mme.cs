@@ -301,11 +301,11 @@ namespace Project
             public IntPtr lpData;
             public uint dwBufferLength; 
             public uint dwBytesRecorded; 
-            public uint dwUser; 
+            public IntPtr dwUser; 
             public uint dwFlags; 
             public uint dwLoops; 
             public IntPtr lpNext; 
-            public uint reserved; 
+            public IntPtr reserved; 
         }
         
         /// <summary>
