@@ -450,8 +450,8 @@ namespace Project
 				Buffer = new byte[(int)l3];
 				if (ReadFile(r, Buffer, l3, out l2, 0) != 0)
 				{
-					// Stopping one byte early keeps Buffer[p + 1] inside the array.
-					l3--;
+					// Stopping two bytes early keeps Buffer[p + 2] inside the array.
+					l3 -= 2;
 
 					// find synchro word
 					int l;
