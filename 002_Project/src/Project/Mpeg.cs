@@ -483,6 +483,10 @@ namespace Project
 			// matches the delay before the first progress update.
 			long i = FileSize / uBytesPerSecondes;
 			i -= 1000;
+			if (i < 1)
+			{
+				i = 1;
+			}
 			// For example, 62,480,000 bytes at 31240 gives 2000 - 1000 = 1000, and a step of 68000
 			// / 1000 = 68.
 			return 68000 / i;
