@@ -33,10 +33,11 @@ namespace Project
         }
 
         /// <summary>
-        /// Raw Win32 values for CreateFile: read-data access, shared read, and open only if the
-        /// file exists.
+        /// Raw Win32 values for CreateFile: read-data and read-attributes access, shared read,
+        /// and open only if the file exists.
         /// </summary>
         private const int FILE_READ_DATA = 0x00000001;
+        private const int FILE_READ_ATTRIBUTES = 0x00000080;
         private const int FILE_SHARE_READ = 0x00000001;
         private const int OPEN_EXISTING = 3;
 
@@ -183,16 +184,17 @@ namespace Project
         {
             string Path = Application.ExecutablePath;
             IntPtr hFile = IntPtr.Zero;
-            hFile = CreateFile(Path, FILE_READ_DATA, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
+            hFile = CreateFile(Path, FILE_READ_DATA | FILE_READ_ATTRIBUTES, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
             // CreateFile reports failure with INVALID_HANDLE_VALUE (-1), not zero.
             if (hFile.ToInt64() == -1) { return string.Empty; }
 
             long CreationTime = 0, LastAccessTime = 0, LastWriteTime = 0;
             // The FILETIME values are received as 64-bit counts, so they can be compared directly
             // with the stored long.
-            GetFileTime(hFile, ref CreationTime, ref LastAccessTime, ref LastWriteTime);
+            int FileTimeResult = GetFileTime(hFile, ref CreationTime, ref LastAccessTime, ref LastWriteTime);
             // The handle is closed before any early return, so no path below can leak it.
             CloseHandle(hFile);
+            if (FileTimeResult == 0) { return string.Empty; }
 
             // The stored value is zero until ReadRegistry finds an Optimize entry, so a real file
             // time never matches before that.
