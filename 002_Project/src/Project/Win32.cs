@@ -169,9 +169,9 @@ namespace Project
             byte[] buffer = new byte[1024];
 
             // A null module handle names the running executable. 1024 bytes hold 512 UTF-16
-            // characters, but 1024 is passed as the size. The return value is a character count,
+            // characters, and 512 is passed as the size. The return value is a character count,
             // hence the * 2.
-            int chars = GetModuleFileName(NULL, buffer, 1024);
+            int chars = GetModuleFileName(NULL, buffer, buffer.Length / 2);
             if (chars != 0)
             {
                 string fileName = Encoding.Unicode.GetString(buffer, 0, chars * 2);
@@ -436,9 +436,9 @@ namespace Project
 
         public static int GetFolderPath(int csidl, out string path)
         {
-            byte[] buffer = new byte[512];
+            byte[] buffer = new byte[520];
 
-            // On success the call returns 0, and the 512-byte buffer is cut at the first NUL.
+            // On success the call returns 0, and the 520-byte buffer is cut at the first NUL.
             uint result = SHGetFolderPath(NULL, csidl, NULL, 0, buffer);
             if (result == 0)
             {
