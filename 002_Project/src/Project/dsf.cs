@@ -605,6 +605,8 @@ namespace Project
 		    
 		    int Ratio = DSDwks.SampleRatio;
 		    ulong lByte = 0;
+		    GCHandle hData0 = GCHandle.Alloc(Data0, GCHandleType.Pinned);
+		    GCHandle hData1 = GCHandle.Alloc(Data1, GCHandleType.Pinned);
         	
 			ulong *Ptr8_0 = (ulong *)Destination.ToPointer();
 			ulong* Ptr8_1  = (ulong *)Marshal.UnsafeAddrOfPinnedArrayElement(Data0, 0);
@@ -651,6 +653,8 @@ namespace Project
 				
 				i4++;
 			} while (i4 != Length);
+			hData0.Free();
+			hData1.Free();
 			
 			Count *= 8;
 		    DSDwks.PcmBufferIndex = new IntPtr((Destination.ToInt64()) + Count);
