@@ -280,7 +280,7 @@ namespace Project
 		/// Example: 0x000E0000 gives 14, play/pause.
 		/// </summary>
 		private int GET_APPCOMMAND_LPARAM(System.IntPtr LParam) {
-			int ptr = LParam.ToInt32();
+			int ptr = unchecked((int)LParam.ToInt64());
 			int r = (ptr >> 16) & 0x0FFF;
 			return r;
 		}
@@ -296,6 +296,7 @@ namespace Project
 			
 			switch (uCurrentStatus) {
 				case PlayerStatus.Stop:
+					uAutoRemoteAction = false;
 					CommandPlay();
 					break;
 					
@@ -312,6 +313,7 @@ namespace Project
 					break;
 					
 				case PlayerStatus.Pause:
+					uAutoRemoteAction = false;
 					CommandPlay();
 					break;
 					
