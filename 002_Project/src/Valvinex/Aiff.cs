@@ -294,9 +294,9 @@ namespace Valvinex
                 {
                     Int64 uTimeDuration;
 
-                    // Bytes per frame is bit depth divided by 8 times channels. With a bit depth
-                    // under 8 this is 0 and the next division throws.
-                    uTimeDuration  = (Int64)uBitDepth;
+                    // Bytes per frame is bit depth divided by 8, rounded up, times channels. With a
+                    // bit depth of 0 this is 0 and the next division throws.
+                    uTimeDuration  = (Int64)uBitDepth + 7;
                     uTimeDuration >>= 3;
                     uTimeDuration *= (Int64)uChannels;
                     // Whole frames in the stream; a trailing partial frame is dropped.
@@ -616,6 +616,9 @@ namespace Valvinex
 
             uint PadSize = TableBuffer[0];      // Chunk offset = junk size
             PadSize = Endian(PadSize);
+            Int64 position = 0;
+            SetFilePointerEx(FileHandle, 0, ref position, FILE_CURRENT);
+            uDATAposition = position + PadSize;
             uint Value = TableBuffer[1];		// Block size: *align byte
             Value = Endian(Value);
             // The 8 bytes just read, offset and block size, count in the chunk size, so CkSize is
