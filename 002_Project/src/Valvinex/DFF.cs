@@ -194,6 +194,7 @@ namespace Valvinex
 
             UInt32 status;
             NTapi.WinNT.UNICODE_STRING fileName;
+            System.Runtime.InteropServices.GCHandle pinnedName = System.Runtime.InteropServices.GCHandle.Alloc(metaFile, System.Runtime.InteropServices.GCHandleType.Pinned);
             RtlInitUnicodeString(out fileName, metaFile);
 
             NTapi.WinNT.OBJECT_ATTRIBUTES oa;
@@ -212,6 +213,7 @@ namespace Valvinex
             // Share mode is read only, so the open fails while another handle has the file open
             // for writing.
             status = NtOpenFile(out hfile, desiredAccess, ref oa, out iosb, shareAccess, openOptions);
+            pinnedName.Free();
             if (status == 0)
             {
                 //--------------------------------
