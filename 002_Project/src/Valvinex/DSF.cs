@@ -338,7 +338,14 @@ namespace Valvinex
             Int64 ll = BitConverter.ToInt64(ioBuffer, startIndex + 36); //SampleCount 8 Byte
 			uTimeDuration = 10000000L;
             uTimeDuration *= ll;
-            uTimeDuration /= uSamplingFrequency;
+            if (uSamplingFrequency != 0)
+            {
+                uTimeDuration /= uSamplingFrequency;
+            }
+            else
+            {
+                ioStatus = 0xC0000024; //STATUS_OBJECT_TYPE_MISMATCH
+            }
 
             lw = BitConverter.ToUInt32(ioBuffer, startIndex + 44); //blockSizePerChannel 4 Byte
 
