@@ -76,10 +76,9 @@ namespace Valvinex
 
                 long u64; float w32;
                 u64 = uBitDepth;
-                // Bits to whole bytes per sample; the shift drops any fraction.
-                u64 >>= 3;
+                // Bits per sample across all channels; the stream size is turned back into bits.
                 u64 *= uChannels;
-                u64 = uStreamSize / u64;
+                u64 = uStreamSize * 8 / u64;
                 w32 = 10000000.0F / (float)uSamplingFrequency;
                 w32 *= u64;
 
