@@ -527,7 +527,9 @@ namespace Valvinex
 		
 		private void btnValider_Click(System.Object sender, System.EventArgs e) {
 			AudioEngine audioEngine = (AudioEngine) comboxAudioEngine.SelectedItem;
-			UserConfig.PlayMethod = audioEngine.EngineID;
+			if (audioEngine != null) {
+				UserConfig.PlayMethod = audioEngine.EngineID;
+			}
 			UserConfig.SkinName = (String) comboSkin.SelectedItem;
 		}
 		
