@@ -1264,7 +1264,7 @@ public class FormMain : Form
 		{
 			CtrlPrevious_Enabled(value: false);
 		}
-		else if (Playlist.Index + 1 == Playlist.Count)
+		if (Playlist.Index + 1 == Playlist.Count)
 		{
 			CtrlNext_Enabled(value: false);
 		}
