@@ -744,10 +744,15 @@ namespace Valvinex
             int Flags = MetaBuffer[i];
             ++i;
 
+            // This reads 4 bytes at i as the tag size. i is 6, which is where the tag size sits
+            // in the main header. The extended header, if any, starts at offset 10.
+            uint sizetag = ToBint28(MetaBuffer, i);
+            i += 4;
+
             // extended header?
             if ((Flags & 0x40) != 0)
             {
-                // Ten bytes must be readable here: the 4 size bytes plus the two single bytes read
+                // Six bytes must be readable here: the 4 size bytes plus the two single bytes read
                 // below.
                 if (i + 6 > MetaLenght)
                     return;
@@ -762,10 +767,9 @@ namespace Valvinex
                 uint SizeExtHeaderPadding = MetaBuffer[i];
                 ++i;
 
-                // SizeExtHeader comes from the 4 bytes read above and is added on top of the 6
-                // bytes already passed. The check that follows stops the tag size read from
-                // running off the buffer.
-                i += SizeExtHeader;
+                // SizeExtHeader comes from the 4 bytes read above and counts the whole extended
+                // header, its size bytes included, so frames start that far past offset 10.
+                i = 10 + SizeExtHeader;
 
                 if (i + 4 > MetaLenght)
                 {
@@ -774,10 +778,6 @@ namespace Valvinex
                 }
             }
 
-            // This reads 4 bytes at i as the tag size. With no extended header, i is 6, which is
-            // where the tag size sits in the main header.
-            uint sizetag = ToBint28(MetaBuffer, i);
-            i += 4;
             if (i + 10 > MetaLenght)
                 return;
             do
