@@ -58,6 +58,9 @@ namespace Valvinex
 		static extern void RtlInitUnicodeString( out UNICODE_STRING DestinationString,  [MarshalAs(UnmanagedType.LPWStr)] string SourceString);
 
 		[DllImport("ntdll.dll")]
+		static extern void RtlInitUnicodeString( out UNICODE_STRING DestinationString, nint SourceString);
+
+		[DllImport("ntdll.dll")]
 		static extern uint NtOpenFile(
 			out nint FileHandle,
 			uint DesiredAccess,
@@ -316,7 +319,8 @@ namespace Valvinex
 		{
 			uint uStatus;
 			UNICODE_STRING		ObjectName;
-			RtlInitUnicodeString(out ObjectName, mp3File);
+			nint pName = Marshal.StringToHGlobalUni(mp3File);
+			RtlInitUnicodeString(out ObjectName, pName);
 
 			OBJECT_ATTRIBUTES	ObjectAttributes;
 			InitializeObjectAttributes(out ObjectAttributes, ref ObjectName, 0, NULL, NULL);
@@ -334,6 +338,7 @@ namespace Valvinex
 				FILE_SHARE_READ,
 				OpenOptions
 				);
+			Marshal.FreeHGlobal(pName);
 			if(uStatus == STATUS_SUCCESS)
 			{
 				SetFilePointerEx(hFile, -128, NULL, FILE_END);
@@ -668,7 +673,7 @@ namespace Valvinex
 									// layer3 || layer2
 									case 2:
 									case 1:
-										uHeaderLength = (144 * uTempBitRate * 1000 / uTemSamplingFrequency) + uPadding;
+										uHeaderLength = (((uType == 1 && uLayerDescription != 3) ? 72u : 144u) * uTempBitRate * 1000 / uTemSamplingFrequency) + uPadding;
 										break;
 
 									// layer1
@@ -726,7 +731,7 @@ namespace Valvinex
 									// layer3 || layer2
 									case 2:
 									case 1:
-										uSamplingLength = 1152;
+										uSamplingLength = (uType == 1 && uSamplingFrequency < 32000) ? 576u : 1152u;
 										break;
 
 									// layer1
