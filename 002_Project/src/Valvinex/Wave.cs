@@ -188,7 +188,7 @@ namespace Valvinex
             public UInt32 TagName;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct AIFFFORMAT
         {                             // BYTES FIELD PER RIFF FORMAT                                                
             public UInt32 sForm;             //  4  RIFF SIGNATURE                                           
@@ -199,8 +199,8 @@ namespace Valvinex
             public UInt16 numChannels;       //  2  MONO/STEREO     <-|
             public UInt32 numSampleFrames;   //  4  SAMPLE FRAMES    <-|-COMMON DATA CHUNK
             public UInt16 sampleSize;        //  2  DATA BIT DEPTH  <-|
-            public Int16 sampleRateM;        //  2  META 2   ALWAYS ZERO
-            public UInt64 sampleRate;        //  8  SAMPLING FREQUENCY
+            public Int16 sampleRateM;        //  2  SAMPLING FREQUENCY EXPONENT (80-BIT EXTENDED)
+            public UInt64 sampleRate;        //  8  SAMPLING FREQUENCY MANTISSA
             public UInt32 sSsnd;             //  4  WAVE DATA CHUNK HEADER {SNDID}
             public UInt32 wSsndSize;         //  4  WAVE DATA CHUNCK SIZE
             public UInt32 wOffset;           //  4  SOUND OFFSET = 0
@@ -461,6 +461,21 @@ namespace Valvinex
             return ch0;
         }
 
+        private static UInt16 Swap16(UInt16 v)
+        {
+            return (UInt16)((v >> 8) | (v << 8));
+        }
+
+        private static UInt32 Swap32(UInt32 v)
+        {
+            return (v >> 24) | ((v >> 8) & 0xFF00) | ((v << 8) & 0xFF0000) | (v << 24);
+        }
+
+        private static UInt64 Swap64(UInt64 v)
+        {
+            return ((UInt64)Swap32((UInt32)v) << 32) | Swap32((UInt32)(v >> 32));
+        }
+
         /// <summary>
         /// Writes Trackout.aifc in the current folder as 2 channels and returns 1 on success or 0
         /// on failure, in the same way as WriteWave.
@@ -477,19 +492,30 @@ namespace Valvinex
             aiffHeader.sAiff = StringToFOURCC("AIFC", 0);
             aiffHeader.sComm = StringToFOURCC("COMM", 0);
             aiffHeader.sSsnd = StringToFOURCC("SSND", 0);
-            aiffHeader.numChannels = 2;
+            aiffHeader.numChannels = Swap16(2);
             // Frames are bytes divided by bytes per sample and by two channels. Example: 176400
             // bytes at 16 bits gives 176400 / 16 * 8 / 2 = 44100. The division happens before the
             // multiplication, so bit depths that do not divide the buffer size evenly round down.
-            aiffHeader.numSampleFrames = bufferSize / (UInt32)bitDepth * 8 / 2;
-            aiffHeader.sampleSize = (UInt16)bitDepth;
-            aiffHeader.sampleRateM = 0;
-            aiffHeader.sampleRate = 0;
-            aiffHeader.wComSize = 18;
-            aiffHeader.wSsndSize = bufferSize;
+            aiffHeader.numSampleFrames = Swap32(bufferSize / (UInt32)bitDepth * 8 / 2);
+            aiffHeader.sampleSize = Swap16((UInt16)bitDepth);
+            UInt64 mantissa = samplingFrequency;
+            UInt16 exponent = 0;
+            if (mantissa != 0)
+            {
+                exponent = 16383 + 63;
+                while ((mantissa & 0x8000000000000000UL) == 0)
+                {
+                    mantissa <<= 1;
+                    exponent--;
+                }
+            }
+            aiffHeader.sampleRateM = (Int16)Swap16(exponent);
+            aiffHeader.sampleRate = Swap64(mantissa);
+            aiffHeader.wComSize = Swap32(18);
+            aiffHeader.wSsndSize = Swap32(bufferSize);
             aiffHeader.wOffset = 0;
             aiffHeader.wBlocSize = 0;
-            aiffHeader.wFormSize = HeaderSize + bufferSize;
+            aiffHeader.wFormSize = Swap32(HeaderSize + bufferSize);
             
             String trackoutFile = Directory.GetCurrentDirectory() + "\\Trackout.aifc";
             IntPtr hFile = CreateFile(trackoutFile, FILE_WRITE_DATA, 0, NULL, CREATE_ALWAYS, 0, NULL);
