@@ -466,6 +466,8 @@ namespace Project
 			DiskAccessUnitLength = (DiskAccessUnitLength >> 3);
 			DiskAccessUnitLength = (DiskAccessUnitLength >> 3);
 			DiskAccessUnitLength <<= 3;
+			if (DiskAccessUnitLength == 0)
+				DiskAccessUnitLength = (UInt32)(TrackLength - ProcessedBytes);
 
 			Int64 TimeBaseUnit = -1855851;
 			Int32 ExecutionControl;
