@@ -795,10 +795,16 @@ namespace IxraRia
 				{
 					// The log text is written as UTF-16 with no byte-order mark. The length passed
 					// is UNICODE_STRING.Length, which is in bytes and excludes the terminator.
-					RtlInitUnicodeString(out UnicodeString, LogString);
-					result = NtWriteFile(tmpFileHandle, NULL, NULL, NULL, out IoStatusBlock, 
-					                     UnicodeString.Buffer, UnicodeString.Length, 
-					                     NULL, NULL);
+					unsafe
+					{
+						fixed (char* pLog = LogString)
+						{
+							RtlInitUnicodeString(out UnicodeString, LogString);
+							result = NtWriteFile(tmpFileHandle, NULL, NULL, NULL, out IoStatusBlock, 
+							                     (IntPtr)pLog, UnicodeString.Length, 
+							                     NULL, NULL);
+						}
+					}
 					NtClose(tmpFileHandle);
 				}
 			}
