@@ -629,16 +629,17 @@ namespace Project
         {
             // The first 45 characters are "\Volume" (7) plus a braced GUID (38). The rest keeps
             // its leading separator, so "C:" + "\dir" joins cleanly.
-            String volumeName = volumePathName.Substring(0, 45);
+            String volumeName = "\\\\?" + volumePathName.Substring(0, 45) + "\\";
             String folderPath = volumePathName.Substring(45);
 
-            UInt32 lenVal = (UInt32)8;
+            UInt32 lenVal = (UInt32)10;
             Byte[] buffer = new Byte[lenVal];
+            UInt32 lenNeeded = 0;
 
-            // The size is in characters: 8 bytes hold "C:\" and its terminator. A volume reached
-            // only through a longer mount point does not fit, and the call returns 0.
-            Int32 retVal = GetVolumePathName(volumeName, buffer, lenVal / 2);
-            if (retVal == 0) {
+            // The size is in characters: 10 bytes hold "C:\" and the two terminators of the list.
+            // A volume reached only through a longer mount point does not fit, and the call returns 0.
+            Int32 retVal = GetVolumePathNamesForVolumeName(volumeName, buffer, lenVal / 2, ref lenNeeded);
+            if (retVal == 0 || buffer[0] == 0) {
                 pathName = null;
                 return STATUS_OBJECT_PATH_SYNTAX_BAD;
             }
@@ -858,7 +859,10 @@ namespace Project
             if( IntPtr.Size == 4 ) size = (UInt32)12;
 
 
-            RtlInitUnicodeString(out filePath, newFileName);
+            GCHandle nameHandle = GCHandle.Alloc(newFileName, GCHandleType.Pinned);
+            filePath.Buffer = nameHandle.AddrOfPinnedObject();
+            filePath.Length = (UInt16)(newFileName.Length * 2);
+            filePath.MaximumLength = (UInt16)(filePath.Length + 2);
 
             // NtSetInformationFile - https://msdn.microsoft.com/en-us/library/windows/hardware/ff566424.aspx
             FILE_RENAME_INFORMATION * pInfo;
@@ -886,6 +890,7 @@ namespace Project
 
                 pList = (IntPtr) ((Int64)pInfo + size);
                 RtlMoveMemory(pList, filePath.Buffer, filePath.MaximumLength );
+                nameHandle.Free();
 
                 // 10 is FileRenameInformation; it needs the DELETE access requested when the file
                 // was opened.
