@@ -79,7 +79,7 @@ namespace Project
 		public static string ExecutableFileName()
 		{
 			byte[] buf = new byte[1024];
-			int ret = GetModuleFileName(NULL, buf, 1024);
+			int ret = GetModuleFileName(NULL, buf, buf.Length / 2);
 			if (ret != 0)
 			{
 				// GetModuleFileNameW returns a count of UTF-16 characters, and each takes two
