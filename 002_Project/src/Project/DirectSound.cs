@@ -426,21 +426,21 @@ namespace Project {
     /// </summary>
     private static int InitDSCore() {
       int result = 1; // OK
-      Guid guid_directsound8;
-      guid_directsound8 = new System.Guid( 
+      Guid clsid_directsound;
+      clsid_directsound = new System.Guid( 
         0x47D4D946,0x62E8,0x11CF,0x93,0xBC,
         0x44,0x45,0x53,0x54,0x00,0x00);
-      Guid guid_iunknown;
-      guid_iunknown = new System.Guid(
+      Guid iid_idirectsound;
+      iid_idirectsound = new System.Guid(
         0x279AFA83,0x4981,0x11CE,0xA5,0x21,
         0x00,0x20,0xAF,0x0B,0xE5,0x60);
       object temp;
       temp = null;
       int hr = CoCreateInstance(
-        ref guid_directsound8, 
+        ref clsid_directsound, 
         null, 
         CLSCTX_INPROC_SERVER, 
-        ref guid_iunknown, 
+        ref iid_idirectsound, 
         out temp);
       // The requested interface id is the IDirectSound IID declared above, so the cast yields the
       // interface used below.
@@ -574,21 +574,21 @@ namespace Project {
       int hres = 0;
       int err = 0;
       int ret = 0;
-      Guid guid_directsound8;
-      guid_directsound8 = new Guid( 
+      Guid clsid_directsound;
+      clsid_directsound = new Guid( 
         0x47D4D946,0x62E8,0x11CF,0x93,0xBC,
         0x44,0x45,0x53,0x54,0x00,0x00);
-      Guid guid_iunknown;
-      guid_iunknown = new Guid(
+      Guid iid_idirectsound;
+      iid_idirectsound = new Guid(
         0x279AFA83,0x4981,0x11CE,0xA5,0x21,
         0x00,0x20,0xAF,0x0B,0xE5,0x60);
       object temp;
       temp = null;
       hres = CoCreateInstance(
-        ref guid_directsound8, 
+        ref clsid_directsound, 
         null, 
         CLSCTX_INPROC_SERVER, 
-        ref guid_iunknown, 
+        ref iid_idirectsound, 
         out temp);
       IDirectSound pDirectSound = temp as IDirectSound;
       temp = null;
@@ -819,21 +819,21 @@ namespace Project {
       int hres = 0;
       int err = 0;
       int ret = 0;
-      Guid guid_directsound8;
-      guid_directsound8 = new Guid( 
+      Guid clsid_directsound;
+      clsid_directsound = new Guid( 
         0x47D4D946,0x62E8,0x11CF,0x93,0xBC,
         0x44,0x45,0x53,0x54,0x00,0x00);
-      Guid guid_iunknown;
-      guid_iunknown = new Guid(
+      Guid iid_idirectsound;
+      iid_idirectsound = new Guid(
         0x279AFA83,0x4981,0x11CE,0xA5,0x21,
         0x00,0x20,0xAF,0x0B,0xE5,0x60);
       object temp;
       temp = null;
       hres = CoCreateInstance(
-        ref guid_directsound8, 
+        ref clsid_directsound, 
         null, 
         CLSCTX_INPROC_SERVER, 
-        ref guid_iunknown, 
+        ref iid_idirectsound, 
         out temp);
       IDirectSound pDirectSound = temp as IDirectSound;
       temp = null;
@@ -1116,21 +1116,21 @@ namespace Project {
       int hres = 0;
       int err = 0;
       int ret = 0;
-      Guid guid_directsound8;
-      guid_directsound8 = new Guid( 
+      Guid clsid_directsound;
+      clsid_directsound = new Guid( 
         0x47D4D946,0x62E8,0x11CF,0x93,0xBC,
         0x44,0x45,0x53,0x54,0x00,0x00);
-      Guid guid_iunknown;
-      guid_iunknown = new Guid(
+      Guid iid_idirectsound;
+      iid_idirectsound = new Guid(
         0x279AFA83,0x4981,0x11CE,0xA5,0x21,
         0x00,0x20,0xAF,0x0B,0xE5,0x60);
       object temp;
       temp = null;
       hres = CoCreateInstance(
-        ref guid_directsound8, 
+        ref clsid_directsound, 
         null, 
         CLSCTX_INPROC_SERVER, 
-        ref guid_iunknown, 
+        ref iid_idirectsound, 
         out temp);
       IDirectSound pDirectSound = temp as IDirectSound;
       temp = null;
