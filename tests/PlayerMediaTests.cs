@@ -186,5 +186,13 @@ namespace Project.Tests
         {
             Assert.Equal("Only accepts 16, 24 or 32-bit WAVE.", LoadError(Synth("w8.wav", 8)));
         }
+
+        [Fact]
+        public void ExtensibleFloatWaveRefused()
+        {
+            string file = Path.Combine(Dir, "f32.wav");
+            Run("ffmpeg", $"-loglevel error -y -f lavfi -i sine=d=0.3 -ac 2 -ar 44100 -c:a pcm_f32le \"{file}\"");
+            Assert.Equal("Only accepts PCM encoding.", LoadError(file));
+        }
     }
 }

@@ -332,7 +332,7 @@ namespace Project
 			out IO_STATUS_BLOCK IoStatusBlock,
 			IntPtr Buffer,
 			uint Length,
-			long ByteOffset,
+			IntPtr ByteOffset,
 			IntPtr Key );
 		// NtClose native DLL import
 		[ DllImport ( "ntdll.dll" , EntryPoint = "NtClose" ) ]
@@ -352,8 +352,8 @@ namespace Project
 			uint Length,
 			FILE_INFORMATION_CLASS FileInformationClass );
 		// RtlInitUnicodeString native DLL import
-		[ DllImport ( "ntdll.dll" , EntryPoint = "RtlInitUnicodeString" , CharSet = CharSet.Unicode) ]
-		private static extern void RtlInitUnicodeString ( out UNICODE_STRING DestinationString , string SourceString );
+		[ DllImport ( "ntdll.dll" , EntryPoint = "RtlInitUnicodeString" ) ]
+		private static extern void RtlInitUnicodeString ( out UNICODE_STRING DestinationString , IntPtr SourceString );
 
 		//==========================================================
 		//				Win64 Native API return types
@@ -400,7 +400,8 @@ namespace Project
 
 			//Prepare file name for the NT API
 			UNICODE_STRING ustring;
-			RtlInitUnicodeString( out ustring, @"\??\" + fileName );
+			//the name is copied to unmanaged memory, which stays in place until the open has read it
+			RtlInitUnicodeString( out ustring, Marshal.StringToHGlobalUni( @"\??\" + fileName ) );
 			IntPtr hFile = IntPtr.Zero;
 			OBJECT_ATTRIBUTES oattrb = new OBJECT_ATTRIBUTES();
 			IO_STATUS_BLOCK iostatus = new IO_STATUS_BLOCK();
@@ -413,6 +414,7 @@ namespace Project
 			long access = (long)( SYNCHRONIZE | FILE_READ_DATA );
 			status = NtOpenFile64( out hFile, access, ref oattrb, out iostatus,
 				FILE_SHARE_READ, opt );
+			Marshal.FreeHGlobal( ustring.Buffer );
 			// NTSTATUS Success codes 0x00000000 ~0x3fffffff
 			if( status != 0 )
 			{
@@ -537,7 +539,8 @@ namespace Project
 
 			//Prepare file name for the NT API
 			UNICODE_STRING ustring;
-			RtlInitUnicodeString( out ustring, @"\??\" + fileName );
+			//the name is copied to unmanaged memory, which stays in place until the open has read it
+			RtlInitUnicodeString( out ustring, Marshal.StringToHGlobalUni( @"\??\" + fileName ) );
 			IntPtr hFile = IntPtr.Zero;
 			OBJECT_ATTRIBUTES oattrb = new OBJECT_ATTRIBUTES();
 			IO_STATUS_BLOCK iostatus = new IO_STATUS_BLOCK();
@@ -550,6 +553,7 @@ namespace Project
 			uint access = (uint)( SYNCHRONIZE | FILE_READ_DATA );
 			status = NtOpenFile( out hFile, access, ref oattrb, out iostatus,
 				FILE_SHARE_READ, opt );
+			Marshal.FreeHGlobal( ustring.Buffer );
 			// NTSTATUS Success codes 0x00000000 ~0x3fffffff
 			if( status != 0 )
 			{
@@ -705,6 +709,12 @@ namespace Project
 					break;
 				case WAVE_FORMAT_EXTENSIBLE:
 					uEncoding = "PCM";
+					// the SubFormat GUID at byte 24 begins with the format tag: only PCM is accepted
+					if( FmtSize < 26 || BitConverter.ToUInt16( buffer, 24 ) != WAVE_FORMAT_PCM )
+					{
+						formatcheck = 0;
+						SetLastError( ERROR_BAD_FORMAT, "Only accepts PCM encoding.", false );
+					}
 					break;
 				default:
 					formatcheck = 0;
@@ -1047,7 +1057,7 @@ namespace Project
 						hfile, IntPtr.Zero , 0 , 0 , out iostatus, 
 						(IntPtr)write_offset, 
 						readbufferSize, 
-						0, IntPtr.Zero ) == 0 )
+						IntPtr.Zero, IntPtr.Zero ) == 0 )
 				{
 					bytesread = (uint)(int)iostatus.information;
 					offset += bytesread;
@@ -1101,7 +1111,7 @@ namespace Project
 				{
 					readbufferSize = blocSize;
 				}
-				if( NtReadFile( hfile, IntPtr.Zero, 0, 0, out iostatus, (IntPtr)write_offset, readbufferSize, 0, IntPtr.Zero ) != 0 )
+				if( NtReadFile( hfile, IntPtr.Zero, 0, 0, out iostatus, (IntPtr)write_offset, readbufferSize, IntPtr.Zero, IntPtr.Zero ) != 0 )
 				{
 					return 0;
 				}
@@ -1146,7 +1156,7 @@ namespace Project
 						out iostatus, 
 						(IntPtr)write_offset, 
 						readbufferSize, 
-						0, 
+						IntPtr.Zero, 
 						IntPtr.Zero
 					) != 0 
 				)
