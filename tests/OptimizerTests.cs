@@ -89,6 +89,13 @@ namespace Project.Tests
             Assert.Equal(1, Harmo.DelFile(file + ".old"));
             Assert.Equal(original, File.ReadAllBytes(file));
             Assert.Equal(new[] { file }, Directory.GetFiles(dir));
+
+            // after an odd number of passes the data sits in the other buffer
+            Assert.Equal(1, Harmo.LoadFile(file));
+            Harmo.Harmonize(1);
+            WaitWhile(() => Harmo.JobInProgress);
+            Assert.Equal(1, Harmo.SaveFile(file + ".new"));
+            Assert.Equal(original, File.ReadAllBytes(file + ".new"));
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace Project
 
         // CreateFile
         private const int FILE_READ_DATA = (0x0001);
+        private const int FILE_READ_ATTRIBUTES = (0x0080);
         private const int FILE_WRITE_DATA = (0x0002);
         private const int FILE_SHARE_READ = 0x00000001;
         private const int FILE_SHARE_WRITE = 0x00000002;
@@ -124,7 +125,7 @@ namespace Project
         // File Map
 
         [DllImport("kernel32.dll", EntryPoint = "CreateFileMapping", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr CreateFileMapping(Int32 hFile, IntPtr lpAttributes, UInt32 flProtect, UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, string lpName);
+        private static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpAttributes, UInt32 flProtect, UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, string lpName);
 
         [DllImport("kernel32.dll", EntryPoint = "MapViewOfFile", SetLastError = true)]
         private static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, Int32 dwDesiredAccess, UInt32 dwFileOffsetHigh, UInt32 dwFileOffsetLow, Int64 dwNumberOfBytesToMap);
@@ -198,9 +199,9 @@ namespace Project
         [DllImport("ntdll.dll", EntryPoint = "RtlZeroMemory")]
         private static extern void RtlZeroMemory(IntPtr Destination, IntPtr Length);
 
-        [DllImport("ntdll.dll", EntryPoint = "RtlInitUnicodeString", CharSet = CharSet.Unicode)]
+        [DllImport("ntdll.dll", EntryPoint = "RtlInitUnicodeString")]
         private static extern void RtlInitUnicodeString(out UNICODE_STRING DestinationString,
-                                                        string SourceString);
+                                                        IntPtr SourceString);
 
         [DllImport("ntdll.dll", EntryPoint = "NtCreateFile")]
         private static extern UInt32 NtCreateFile(out IntPtr FileHandle,
@@ -404,21 +405,24 @@ namespace Project
             // The mapping is backed by the paging file, not a disk file, and is committed up
             // front. Because the name is fixed in the Local namespace, a second instance in the
             // same session gets the same section instead of a new one.
-            uHmap1 = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE + SEC_COMMIT + SEC_NOCACHE,
+            uHmap1 = CreateFileMapping((IntPtr)INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE + SEC_COMMIT + SEC_NOCACHE,
                                            s2, s1, "Local\\" + "3C21844");
             // A view size of 0 maps the whole section.
             uMem1 = MapViewOfFile(uHmap1, FILE_MAP_WRITE, 0, 0, 0);
+            uMemActive = uMem1;
+            if(uMem1 == IntPtr.Zero) return 0;
             // This read touches the first page of the view right after mapping it. The value read
             // is discarded.
             Marshal.ReadInt64(uMem1);
 
-            uHmap2 = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE + SEC_COMMIT + SEC_NOCACHE,
+            uHmap2 = CreateFileMapping((IntPtr)INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE + SEC_COMMIT + SEC_NOCACHE,
                                            s2, s1, "Local\\" + "4C21844");
             uMem2 = MapViewOfFile(uHmap2, FILE_MAP_WRITE, 0, 0, 0);
+            if(uMem2 == IntPtr.Zero) return 0;
             Marshal.ReadInt64(uMem2);
 
             uBufferSize = (IntPtr)lengthBytes;
-            // Always returns 1. The mapping and view results are not checked here.
+            // Returns 0 when a mapping or its view can't be made; GetLastWin32Error tells why.
             return 1;
         }
 
@@ -513,7 +517,7 @@ namespace Project
 
             // The "\??\" prefix turns a full DOS path into an NT object path for the native call.
             // A relative path does not resolve this way.
-            RtlInitUnicodeString(out uStr, "\\??\\" + fileName);
+            RtlInitUnicodeString(out uStr, Marshal.StringToHGlobalUni("\\??\\" + fileName));
 
              // Create device pointer
             IntPtr objHandle = IntPtr.Zero;
@@ -540,6 +544,8 @@ namespace Project
                                       ref objAttribs, out ioStatus,
                                       FILE_SHARE_READ,
                                       createOptions);
+            // The name is read by the open only: its unmanaged copy is freed here.
+            Marshal.FreeHGlobal(uStr.Buffer);
 
             if(opnStatus != 0)
             {
@@ -552,7 +558,12 @@ namespace Project
             
             GetFileSizeEx(objHandle,ref uFileSize);
 
-            CreateBuffer(uFileSize);
+            if(CreateBuffer(uFileSize) == 0)
+            {
+                LastError = Marshal.GetLastWin32Error();
+                NtClose(objHandle);
+                return 0;
+            }
             
             Int64 retOpn = 0;
             unchecked
@@ -613,7 +624,7 @@ namespace Project
         {
             UNICODE_STRING uStr;
 
-            RtlInitUnicodeString(out uStr, "\\??\\" + fileName);
+            RtlInitUnicodeString(out uStr, Marshal.StringToHGlobalUni("\\??\\" + fileName));
 
              // Create device pointer
             IntPtr objHandle = IntPtr.Zero;
@@ -637,6 +648,8 @@ namespace Project
                                       ref objAttribs, out ioStatus, 
                                       FILE_SHARE_READ,
                                       createOptions);
+            // The name is read by the open only: its unmanaged copy is freed here.
+            Marshal.FreeHGlobal(uStr.Buffer);
 
             if(opnStatus != 0)
             {
@@ -647,7 +660,12 @@ namespace Project
             
             GetFileSizeEx(objHandle,ref uFileSize);
 
-            CreateBuffer(uFileSize);
+            if(CreateBuffer(uFileSize) == 0)
+            {
+                LastError = Marshal.GetLastWin32Error();
+                NtClose(objHandle);
+                return 0;
+            }
 
             UInt32 retOpn = 0;
 
@@ -708,7 +726,7 @@ namespace Project
 
             uJobInProgress = true;
             // Only the flags set by LoadFile decide the path. If LoadFile never ran, uIs64 is
-            // still true by default, and the write comes from whatever uMem1 and uFileSize hold.
+            // still true by default, and the write comes from whatever uMemActive and uFileSize hold.
             if(uIs64) retVal = SaveFile64(fileName);
             if(uIs86) retVal = SaveFile86(fileName);
             uJobInProgress = false;
@@ -722,7 +740,7 @@ namespace Project
         public static unsafe int SaveFile64(string fileName)
         {
             UNICODE_STRING uStr;
-            RtlInitUnicodeString(out uStr, "\\??\\" + fileName);
+            RtlInitUnicodeString(out uStr, Marshal.StringToHGlobalUni("\\??\\" + fileName));
              
              // Create device pointer
             IntPtr objHandle = IntPtr.Zero;
@@ -755,6 +773,7 @@ namespace Project
                                     createOptions, 
                                     0, 
                                     0);
+            Marshal.FreeHGlobal(uStr.Buffer);
 
             if(output != 0)
             {
@@ -764,8 +783,9 @@ namespace Project
             // Create file finishes here
             
             Int64 totalBytesRead = 0;
-            // The write always starts from uMem1 and writes uFileSize bytes of it.
-            Int64 bufferAddress = (Int64)(IntPtr)uMem1;
+            // The write starts from the buffer the last pass left the data in and writes
+            // uFileSize bytes of it.
+            Int64 bufferAddress = (Int64)(IntPtr)uMemActive;
             Int64 bytesToWrite = 0;
             // The first progress update comes after 1000 ms and later ones every 680 ms, which
             // limits UI repaint cost on large files.
@@ -825,7 +845,7 @@ namespace Project
         public static unsafe int SaveFile86(string fileName)
         {
             UNICODE_STRING uStr;
-            RtlInitUnicodeString(out uStr, "\\??\\" + fileName);
+            RtlInitUnicodeString(out uStr, Marshal.StringToHGlobalUni("\\??\\" + fileName));
              
              // Create device pointer
             IntPtr objHandle = IntPtr.Zero;
@@ -858,6 +878,7 @@ namespace Project
                                   createOptions, 
                                   IntPtr.Zero, 
                                   0);
+            Marshal.FreeHGlobal(uStr.Buffer);
 
             if(output != 0)
             {
@@ -869,7 +890,7 @@ namespace Project
             UInt32 totalBytesRead = 0;
             // The address passes through Int32 and Int64 before UInt32 so the 32-bit pointer value
             // is kept bit for bit.
-            UInt32 bufferAddress = (UInt32)(Int64)(Int32)(IntPtr)uMem1;
+            UInt32 bufferAddress = (UInt32)(Int64)(Int32)(IntPtr)uMemActive;
             UInt32 bytesToWrite = 0;
             UInt32 tCount = GetTickCount() + 1000;
             bytesToWrite = (UInt32)uFileSize / 3;
@@ -993,7 +1014,7 @@ namespace Project
 
             string p = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + "audiogui.exe";
             IntPtr hFile = IntPtr.Zero;
-            hFile = CreateFile(p, FILE_READ_DATA, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
+            hFile = CreateFile(p, FILE_READ_DATA | FILE_READ_ATTRIBUTES, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
 
             if(hFile.ToInt64() == (long)INVALID_HANDLE_VALUE)
             {
@@ -1064,7 +1085,7 @@ namespace Project
         {
             string p = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + "audiogui.exe";
             IntPtr hFile = IntPtr.Zero;
-            hFile = CreateFile(p, FILE_READ_DATA, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
+            hFile = CreateFile(p, FILE_READ_DATA | FILE_READ_ATTRIBUTES, FILE_SHARE_READ, 0, OPEN_EXISTING, 0, 0);
 
             if(hFile.ToInt64() == (long)INVALID_HANDLE_VALUE)
             {
@@ -1122,8 +1143,7 @@ namespace Project
                             uBegin = GetTickCount();
                             // Each pass copies the whole buffer from uMem1 to uMem2 and then
                             // zeroes uMem1, so after an odd number of passes the data sits only in
-                            // uMem2. SaveFile writes from uMem1, so the file content is intact
-                            // there only after an even number of passes.
+                            // uMem2. uMemActive names that buffer for SaveFile.
                             RtlMoveMemory(uMem2, uMem1, uBufferSize);
                             uMemActive = uMem2;
                             uWaitOps = GetTickCount() - uBegin;
