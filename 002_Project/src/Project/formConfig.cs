@@ -19,8 +19,8 @@ namespace Project
 		//ntdll.dll
 		//
 
-		[DllImport("ntdll.dll", CharSet = CharSet.Unicode)]
-		public static extern void RtlInitUnicodeString(out UNICODE_STRING DestinationString, string SourceString);
+		[DllImport("ntdll.dll")]
+		public static extern void RtlInitUnicodeString(out UNICODE_STRING DestinationString, IntPtr SourceString);
 
 
 		//
@@ -358,22 +358,21 @@ namespace Project
 			info.cbSize = sizeof(SHELLEXECUTEINFO);
 
 			UNICODE_STRING DestinationString;
-			// RtlInitUnicodeString does not copy the text: Buffer points into the managed string's
-			// characters, so lpFile stays usable only while FileName is alive and unmoved during
-			// the ShellExecuteEx call.
-			RtlInitUnicodeString(out DestinationString, FileName);
+			// RtlInitUnicodeString does not copy the text: Buffer points at an unmanaged copy of
+			// each string, which stays in place until it is freed after the ShellExecuteEx call.
+			RtlInitUnicodeString(out DestinationString, Marshal.StringToHGlobalUni(FileName));
 			info.lpFile = DestinationString.Buffer;
 			//
 			//	CommandLine
 			//
 			UNICODE_STRING DestinationCommandLine;
-			RtlInitUnicodeString(out DestinationCommandLine, CommandLine);
+			RtlInitUnicodeString(out DestinationCommandLine, Marshal.StringToHGlobalUni(CommandLine));
 			info.lpParameters = DestinationCommandLine.Buffer;
 
 			if (RunAsAdministrator)
 			{
 				UNICODE_STRING DestinationRunas;
-				RtlInitUnicodeString(out DestinationRunas, "runas");
+				RtlInitUnicodeString(out DestinationRunas, Marshal.StringToHGlobalUni("runas"));
 				// With "runas" the shell asks for elevation through the consent prompt; when the
 				// verb stays zero the default verb of the file is used.
 				info.lpVerb = DestinationRunas.Buffer;	// Provides Run As Administrator
@@ -383,12 +382,15 @@ namespace Project
 			info.fMask = 0x00000400 | 0x00800000;       // SEE_MASK_FLAG_NO_UI | SEE_MASK_NOZONECHECKS
 
 			int ReturnValue = ShellExecuteEx(ref info);
+			UInt32 LastError = GetLastError();
+			Marshal.FreeHGlobal(info.lpFile);
+			Marshal.FreeHGlobal(info.lpParameters);
+			Marshal.FreeHGlobal(info.lpVerb);
 			//
 			if (ReturnValue == 0)
 			{
 				//
 				//
-				UInt32 LastError = GetLastError();
 				// A failure is returned as an error code with the two top bits set, so any nonzero
 				// value means failure and callers only test against zero. Example:
 				// ERROR_FILE_NOT_FOUND (2) gives 52 | 0xC0000000 = 0xC0000034.
