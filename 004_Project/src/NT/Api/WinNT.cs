@@ -20,7 +20,7 @@ namespace NT.Api
 		internal uint AllocationGranularity;
 		internal IntPtr MinimumUserModeAddress;
 		internal IntPtr MaximumUserModeAddress;
-		internal uint ActiveProcessorsAffinityMask;
+		internal UIntPtr ActiveProcessorsAffinityMask;
 		internal byte NumberOfProcessors;
 	};
 
@@ -207,6 +207,8 @@ namespace NT.Api
 		[DllImport("ntdll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
 		public extern static void RtlInitUnicodeString(out UNICODE_STRING DestinationString, //[out]
 			String SourceString);
+		[DllImport("ntdll.dll", SetLastError = false)]
+		public extern static void RtlInitUnicodeString(out UNICODE_STRING DestinationString, IntPtr SourceString);
 
 		/**
 		 *	Routine Description:
@@ -944,7 +946,7 @@ namespace NT.Api
 						tmpStr = tmpPath.Substring(4, 6);
 						if (tmpStr == @"Volume")
 						{
-							tmpPath = tmpPath.Substring(3);
+							tmpPath = @"\\?" + tmpPath.Substring(3);
 							rc = PathNameFromVolume(tmpPath, out tmpPath);
 							if (rc != 0)
 							{
@@ -1016,7 +1018,8 @@ namespace NT.Api
 			// example, 64 bytes gives 31 characters, with Length 62 and MaximumLength 64.
 			int destLen = MaximumLength / 2;
 			destLen--;
-			WinNT.RtlInitUnicodeString(out DestinationString, new String('1', destLen));
+			// The buffer is unmanaged memory, which the caller frees with Marshal.FreeHGlobal.
+			WinNT.RtlInitUnicodeString(out DestinationString, Marshal.StringToHGlobalUni(new String('1', destLen)));
 			// Length is then reset to 0 and the first character set to null, so the string reads
 			// as empty while keeping its full capacity for an output call.
 			DestinationString.Length = 0;
@@ -1034,13 +1037,14 @@ namespace NT.Api
 			// Drive letters are looked up as symbolic links in the "\??\" namespace. For example,
 			// "C:" becomes "\??\C:".
 			linkName = "\\??\\" + DosDrive;
-			RtlInitUnicodeString(out linkStr, linkName);
+			RtlInitUnicodeString(out linkStr, Marshal.StringToHGlobalUni(linkName));
 			InitializeObjectAttributes(out linkInf, ref linkStr, 0, NULL, NULL);
 			UInt32 rc;
 			IntPtr handle = NULL;
 
 			// open a link object (in read mode)
 			rc = NtOpenSymbolicLinkObject(out handle, SYMBOLIC_LINK_QUERY, ref linkInf);
+			Marshal.FreeHGlobal(linkStr.Buffer);
 			if (rc == WinNT.STATUS_SUCCESS)
 			{
 				// prepare the buffer for a query
@@ -1058,6 +1062,7 @@ namespace NT.Api
 						Device = new String(ptr, 0, len);
 					}
 				}
+				Marshal.FreeHGlobal(linkStr.Buffer);
 			}
 			// close the link object handle
 			if (handle != NULL)
@@ -1123,7 +1128,7 @@ namespace NT.Api
 						tmpStr = tmpPath.Substring(4, 6);
 						if (tmpStr == @"Volume")
 						{
-							tmpPath = tmpPath.Substring(3);
+							tmpPath = @"\\?" + tmpPath.Substring(3);
 							rc = PathNameFromVolume(tmpPath, out tmpPath);
 							if (rc != 0)
 							{
@@ -1289,9 +1294,10 @@ namespace NT.Api
 
 					// query the device map of the current process
 					UInt32 processInformationClass = 23;
-					UInt32 processInformationLen = 36;
+					UInt32 processInformationLen = (UInt32)(IntPtr.Size == 8 ? 40 : 36);
 					// ProcessDeviceMap (class 23) returns a ULONG DriveMap followed by 32
-					// drive-type bytes, 36 bytes in total. Only the bitmask at offset 0 is read.
+					// drive-type bytes, 36 bytes in total, padded to 40 in a 64-bit process by
+					// the handle it shares a union with. Only the bitmask at offset 0 is read.
 					tmpbuf = new byte[processInformationLen];
 					rc = NtQueryInformationProcess(CurrentProcess, processInformationClass, tmpbuf, processInformationLen, NULL);
 					if (rc == 0)
@@ -1299,9 +1305,6 @@ namespace NT.Api
 						UInt32 driveMap = System.BitConverter.ToUInt32(tmpbuf, 0);
 						driveDevice = String.Empty;
 						drivePath = String.Empty;
-						// If no drive letter matches, this code is overwritten by the last
-						// SolveSymbolicLink result. The caller can therefore receive 0 while Path
-						// is still empty, or a link-open status.
 						rc = STATUS_OBJECT_NAME_NOT_FOUND;
 						drive = 'A';
 
@@ -1332,6 +1335,8 @@ namespace NT.Api
 							drive++;
 							driveMap = driveMap >> 1;
 						} while (driveMap != 0);
+						// No drive letter matched: the last lookup's status is not the answer.
+						if (Path == String.Empty) rc = STATUS_OBJECT_NAME_NOT_FOUND;
 					}
 				}
 				return rc;
