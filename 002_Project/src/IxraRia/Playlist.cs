@@ -257,6 +257,8 @@ namespace IxraRia
 				int  ProgressPercent;
 
 				totalBytesInTarget = PcmBuffer.ProgressValue;
+				// Nothing to load yet, or a DSD stream of size zero: no progress.
+				if (uTotalBytesToLoad == 0) return 0;
 				ProgressValue = totalBytesInTarget * 100L / uTotalBytesToLoad;
 				ProgressValue = ProgressValue & 0xff;
 				ProgressPercent = (int)ProgressValue;
@@ -2017,36 +2019,39 @@ namespace IxraRia
 		    STARTUPINFO *ssx = (STARTUPINFO*)hMem.ToPointer();
 		    ssx->cb = sizeof(STARTUPINFO);
 
-			// Prepare input arguments in unicodestring.
+			// Prepare input arguments in unicodestring: each is an unmanaged, writable copy that
+			// stays in place until it is freed after the call.
 			
 			// Module to run.
-			RtlInitUnicodeString(out us, FileName);
+			RtlInitUnicodeString(out us, Marshal.StringToHGlobalUni(FileName));
 			IntPtr user = us.Buffer;
 			
 			// Optional arguments
-			RtlInitUnicodeString(out us, CommandLine);
+			RtlInitUnicodeString(out us, Marshal.StringToHGlobalUni(CommandLine));
 			IntPtr args = us.Buffer;
 				
 			// Working directory
 			string WorkingDirectory = Win32.GetDirectoryName(FileName);
-			RtlInitUnicodeString(out us, WorkingDirectory);
+			RtlInitUnicodeString(out us, Marshal.StringToHGlobalUni(WorkingDirectory));
 			IntPtr current = us.Buffer;
 
 			// Block of environment strings.
-			RtlInitUnicodeString(out us, environment);
+			RtlInitUnicodeString(out us, Marshal.StringToHGlobalUni(environment));
 			IntPtr env = us.Buffer;
 
 			// Create the process.
 			uint Flags = CREATE_UNICODE_ENVIRONMENT | NORMAL_PRIORITY_CLASS;
 			
 			int WaitForResult = CreateProcessInternal(NULL, user, args, NULL, NULL, false, Flags, env, current, hMem, psi, NULL);
+			uint LastCreateError = GetLastError();
+			Marshal.FreeHGlobal(user); Marshal.FreeHGlobal(args); Marshal.FreeHGlobal(current); Marshal.FreeHGlobal(env);
 
 			uint LastError;
 			
 			// Win32 errors are mapped to NT statuses so callers see one kind of code.
 			if (WaitForResult == 0)
 			{
-				LastError = GetLastError();
+				LastError = LastCreateError;
 				Status = STATUS_UNSUCCESSFUL;
 
 		        if (LastError == 2) // ERROR_FILE_NOT_FOUND

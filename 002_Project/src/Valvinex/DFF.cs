@@ -839,10 +839,20 @@ namespace Valvinex
                                                 {
                                                     uSamplingFrequency = 44100 * 64;
                                                 }
-                                                // bsize is the size of the sound data chunk. For DST
-                                                // the data is compressed, so this gives the duration
-                                                // the stored bytes would cover uncompressed.
+                                                // bsize is the size of the sound data chunk, which
+                                                // gives the duration of uncompressed DSD.
                                                 uTimeDuration = 80000000 * bsize / (Int64)uChannels / (Int64)uSamplingFrequency;
+                                                if (id == DSTH)
+                                                {
+                                                    // DST data is compressed: its first chunk, FRTE,
+                                                    // holds the frame count and the frame rate.
+                                                    Length = 18;
+                                                    Int64 frte = fpointer;
+                                                    status = NtReadFile(hfile, NULL, NULL, NULL, out iosb, Buffer, Length, ref frte, NULL);
+                                                    UInt32 frames = (UInt32)Buffer[12] << 24 | (UInt32)Buffer[13] << 16 | (UInt32)Buffer[14] << 8 | (UInt32)Buffer[15];
+                                                    UInt32 frameRate = (UInt32)Buffer[16] << 8 | (UInt32)Buffer[17];
+                                                    if (status == 0) uTimeDuration = 10000000 * (Int64)frames / (Int64)frameRate;
+                                                }
                                                 fpointer += bsize;
 
                                                 break;

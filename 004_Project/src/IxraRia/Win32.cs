@@ -178,7 +178,7 @@ namespace IxraRia {
 		const int bytesWidth = 1024;
 		byte[] filenamebytes = new byte[bytesWidth];
 		// A NULL module handle means the executable of the current process.
-		int numBytes = GetModuleFileName(NULL, filenamebytes, bytesWidth);
+		int numBytes = GetModuleFileName(NULL, filenamebytes, bytesWidth / 2);
 		if (numBytes != 0) {
 			// GetModuleFileName returns a count of UTF-16 chars without the NUL. Doubling it gives
 			// the byte count to decode, so 20 chars become 40 bytes.
@@ -592,15 +592,15 @@ namespace IxraRia {
 	}
 
 	private static uint PathNameFromVolume(string volumePathName, out string pathName) {
-		// Throws ArgumentOutOfRangeException if volumePathName is shorter than 45 chars. The
-		// remainder after index 45 is appended unchanged.
-		string volume = volumePathName.Substring( 0, 45);
+		// The volume name "\\?\Volume{GUID}" is 48 chars; a shorter volumePathName throws
+		// ArgumentOutOfRangeException. The remainder after index 48 is appended unchanged.
+		string volume = volumePathName.Substring( 0, 48);
 		string rest   = volumePathName.Substring(volume.Length);
 		// The 8 bytes hold 4 UTF-16 chars, and only the first 2 (4 bytes) are decoded. The mount
 		// point therefore keeps just its first two characters, such as "C:", and the rest is
 		// joined onto them.
 		byte[] str = new byte[8];
-		/*bool*/int bolr = GetVolumePathName(volume, str, 8);
+		/*bool*/int bolr = GetVolumePathName(volume, str, (uint)str.Length / 2);
 		if (bolr != 0) {
 			volume   = System.Text.Encoding.Unicode.GetString(str, 0, 4);
 			pathName = volume + rest;
@@ -640,8 +640,8 @@ namespace IxraRia {
 	/// <returns></returns>
 	public static int GetFolderPath(int csidl, out string path) {
 		uint lastError;
-		// The 512 bytes hold 256 UTF-16 chars, and the path is written into this buffer.
-		byte[] bytes = new byte[512];
+		// The 520 bytes hold MAX_PATH (260) UTF-16 chars, and the path is written into this buffer.
+		byte[] bytes = new byte[520];
 		/*CSIDL HRESULT*/lastError = SHGetFolderPath(NULL, csidl, NULL, 0, bytes);
 		if (lastError == STATUS_SUCCESS) {
 			path = Encoding.Unicode.GetString(bytes);
