@@ -2043,15 +2043,15 @@ namespace IxraRia
 			uint Flags = CREATE_UNICODE_ENVIRONMENT | NORMAL_PRIORITY_CLASS;
 			
 			int WaitForResult = CreateProcessInternal(NULL, user, args, NULL, NULL, false, Flags, env, current, hMem, psi, NULL);
-			uint LastCreateError = GetLastError();
-			Marshal.FreeHGlobal(user); Marshal.FreeHGlobal(args); Marshal.FreeHGlobal(current); Marshal.FreeHGlobal(env);
+			uint LastError = GetLastError();
+			Marshal.FreeHGlobal(user);
+			Marshal.FreeHGlobal(args);
+			Marshal.FreeHGlobal(current);
+			Marshal.FreeHGlobal(env);
 
-			uint LastError;
-			
 			// Win32 errors are mapped to NT statuses so callers see one kind of code.
 			if (WaitForResult == 0)
 			{
-				LastError = LastCreateError;
 				Status = STATUS_UNSUCCESSFUL;
 
 		        if (LastError == 2) // ERROR_FILE_NOT_FOUND
